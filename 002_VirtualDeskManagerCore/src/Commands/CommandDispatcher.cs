@@ -40,7 +40,7 @@ public sealed class CommandDispatcher : ICommandDispatcher
 
         // Unknown is a failure, while a known type without a handler is reported as not supported
         // and only logged at debug level.
-        if (command.Type == CommandType.Unknown)
+        if (command.Type == CommandType.None)
         {
             var unknown = OperationResult.Fail("Unknown or missing command type.");
             _logger.Warn("CommandFailed", ("Command", command.ToString()), ("Status", unknown.Status));

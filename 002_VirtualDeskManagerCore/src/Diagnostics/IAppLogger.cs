@@ -23,7 +23,7 @@ public interface IAppLogger {
         LogLevel level,
         string eventName,
         string? message,
-        Exception? exception,
+        Exception? exception = null,
         params (string Key, object? Value)[] properties);
 }
 

@@ -1,5 +1,3 @@
-using VirtualDeskManager.Core.Hotkeys;
-
 namespace VirtualDeskManager.Core.Models;
 
 /// <summary>

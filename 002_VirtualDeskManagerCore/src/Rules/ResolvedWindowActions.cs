@@ -27,6 +27,12 @@ public sealed class ResolvedWindowActions
 
     public bool? NewInstance { get; set; }
 
+    /// <summary>True when any action is set.</summary>
+    public bool HasAny =>
+        Desktop is not null || AlwaysOnTop.HasValue || PinWindow.HasValue || PinApplication.HasValue ||
+        Monitor.HasValue || Maximized.HasValue || Bounds.HasValue || ReuseExistingWindow.HasValue ||
+        NewInstance.HasValue;
+
     /// <summary>Which rule each property's value came from, keyed by property name.</summary>
     public Dictionary<string, string> Sources { get; } = new(StringComparer.Ordinal);
 

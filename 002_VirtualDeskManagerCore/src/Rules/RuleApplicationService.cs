@@ -281,7 +281,7 @@ public sealed class RuleApplicationService : IDisposable
             var closed = _windows.CloseWindow(duplicate.Handle);
 
             _logger.Info("RuleExecuted",
-                ("Rule", RuleBehind(evaluation, nameof(WindowRule.ReuseExistingWindow))),
+                ("Rule", RuleBehind(evaluation, nameof(WindowActions.ReuseExistingWindow))),
                 ("Action", "GoToExistingWindow"), ("Process", duplicate.ProcessName),
                 ("Desktop", destination?.Number), ("KeptOpen", existing.HandleText),
                 ("Closed", duplicate.HandleText), ("Switched", switched.Status), ("Result", closed.Status));
@@ -292,7 +292,7 @@ public sealed class RuleApplicationService : IDisposable
         // Already on the current desktop: nothing to move.
         if (current is not null && current.Id == desktopId)
         {
-            _logger.Info("RuleSkipped", ("Rule", RuleBehind(evaluation, nameof(WindowRule.Desktop))),
+            _logger.Info("RuleSkipped", ("Rule", RuleBehind(evaluation, nameof(WindowActions.Desktop))),
                 ("Action", "ReuseExistingWindow"), ("Process", duplicate.ProcessName),
                 ("Why", "AlreadyOnThatDesktop"));
             return false;
@@ -300,7 +300,7 @@ public sealed class RuleApplicationService : IDisposable
 
         var moved = _desktops.MoveWindowToDesktop(duplicate.Handle, desktopId);
         _logger.Info("RuleExecuted",
-            ("Rule", RuleBehind(evaluation, nameof(WindowRule.ReuseExistingWindow))),
+            ("Rule", RuleBehind(evaluation, nameof(WindowActions.ReuseExistingWindow))),
             ("Action", "ReuseExistingWindow"), ("Process", duplicate.ProcessName),
             ("AlreadyOpenAs", existing.HandleText), ("Moved", duplicate.HandleText), ("Result", moved.Status));
 
@@ -362,51 +362,51 @@ public sealed class RuleApplicationService : IDisposable
         // rules twice changes nothing more.
         if (actions.AlwaysOnTop is bool onTop && onTop != window.IsTopMost)
         {
-            Report(nameof(WindowRule.AlwaysOnTop), window, actions, _windows.SetAlwaysOnTop(window.Handle, onTop));
+            Report(nameof(WindowActions.AlwaysOnTop), window, actions, _windows.SetAlwaysOnTop(window.Handle, onTop));
         }
 
         if (actions.Maximized is bool maximize && maximize != window.IsMaximized)
         {
             var state = maximize ? WindowVisualState.Maximized : WindowVisualState.Normal;
-            Report(nameof(WindowRule.Maximized), window, actions, _windows.SetWindowState(window.Handle, state));
+            Report(nameof(WindowActions.Maximized), window, actions, _windows.SetWindowState(window.Handle, state));
         }
 
         // Before Desktop on purpose: a size or a monitor change made *after* the move is what
         // makes the move look as though it put the window somewhere it does not belong.
         if (actions.Bounds is { } bounds && bounds != window.Bounds)
         {
-            Report(nameof(WindowRule.Bounds), window, actions,
+            Report(nameof(WindowActions.Bounds), window, actions,
                 _windows.MoveWindow(window.Handle, bounds.X, bounds.Y, bounds.Width, bounds.Height));
         }
 
         // With a single monitor a monitor rule is skipped silently, without logging.
         if (actions.Monitor is int monitor && _windows.GetMonitors().Count > 1)
         {
-            Report(nameof(WindowRule.Monitor), window, actions, _windows.MoveWindowToMonitor(window.Handle, monitor));
+            Report(nameof(WindowActions.Monitor), window, actions, _windows.MoveWindowToMonitor(window.Handle, monitor));
         }
 
         // Unpinning goes before the desktop move and pinning after it, so a rule that names both
         // a desktop and pinning takes the window to that desktop first.
         if (actions.PinWindow is false)
         {
-            Report(nameof(WindowRule.PinWindow), window, actions, Pin(window, false));
+            Report(nameof(WindowActions.PinWindow), window, actions, Pin(window, false));
         }
 
         // A window that stays everywhere is not moved, so it keeps its pin instead of being tied
         // to one desktop.
         if (actions.Desktop is not null && !StaysEverywhere(window, actions))
         {
-            Report(nameof(WindowRule.Desktop), window, actions, MoveToDesktop(window, actions.Desktop));
+            Report(nameof(WindowActions.Desktop), window, actions, MoveToDesktop(window, actions.Desktop));
         }
 
         if (actions.PinWindow is true)
         {
-            Report(nameof(WindowRule.PinWindow), window, actions, Pin(window, true));
+            Report(nameof(WindowActions.PinWindow), window, actions, Pin(window, true));
         }
 
         if (actions.PinApplication is { } app)
         {
-            Report(nameof(WindowRule.PinApplication), window, actions, PinApp(window, app));
+            Report(nameof(WindowActions.PinApplication), window, actions, PinApp(window, app));
         }
     }
 
@@ -548,7 +548,7 @@ public sealed class RuleApplicationService : IDisposable
             ? LogLevel.Warning : LogLevel.Error;
 
         _logger.Log(level, "RuleFailed", result.Error,
-            fields: [("Rule", rule ?? "?"), ("Action", action), ("Status", result.Status),
+            properties: [("Rule", rule ?? "?"), ("Action", action), ("Status", result.Status),
                      ("Window", window.Handle), ("Process", window.ProcessName)]);
     }
 

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using VirtualDeskManager.Core.Models;
+using VirtualDeskManager.Core.Diagnostics;
 
 namespace VirtualDeskManager.Core.Rules;
 

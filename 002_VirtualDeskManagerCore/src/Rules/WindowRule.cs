@@ -127,6 +127,13 @@ public sealed class WindowActions
     /// <summary>Always start a new instance even if one is already open.</summary>
     public bool? NewInstance { get; set; }
 
+    /// <summary>True when any action is set; computed, so never stored.</summary>
+    [JsonIgnore]
+    public bool HasAny =>
+        Desktop is not null || AlwaysOnTop.HasValue || PinWindow.HasValue || PinApplication.HasValue ||
+        Monitor.HasValue || Maximized.HasValue || Bounds.HasValue || ReuseExistingWindow.HasValue ||
+        NewInstance.HasValue;
+
     /// <summary>Human readable summary for the UI, e.g. "pin window, monitor 1, maximized".</summary>
     public string Describe()
     {

@@ -140,7 +140,7 @@ public sealed class ToggleAlwaysOnTopCommandHandler : ICommandHandler
         var result = _windows.SetAlwaysOnTop(hwnd, enabled);
         // Success logs at Info and failure at Warning, both with the target process name and the
         // result status.
-        _logger.Log(result.IsSuccess ? LogLevel.Info : LogLevel.Warning, result.IsSuccess ? "CommandDispatched" : "CommandFailed", result.Error, null,
+        _logger.Log(result.IsSuccess ? LogLevel.Information : LogLevel.Warning, result.IsSuccess ? "CommandDispatched" : "CommandFailed", result.Error, null,
             ("Command", CommandType.ToggleAlwaysOnTop),
             ("Window", hwnd),
             ("Process", info.ProcessName),
@@ -257,7 +257,7 @@ public sealed class ZoneCommandHandler : ICommandHandler
             _edges?.MakeFlush(hwnd);
         }
 
-        _logger.Log(result.IsSuccess ? LogLevel.Info : LogLevel.Warning, result.IsSuccess ? "CommandDispatched" : "CommandFailed", result.Error, null,
+        _logger.Log(result.IsSuccess ? LogLevel.Information : LogLevel.Warning, result.IsSuccess ? "CommandDispatched" : "CommandFailed", result.Error, null,
             ("Command", CommandType.MoveWindowToZone),
             ("Window", hwnd),
             ("Process", window.ProcessName),
