@@ -24,7 +24,7 @@ public sealed class DesktopCommandHandler : ICommandHandler
     private readonly IAppLogger _logger;
 
     public IReadOnlyCollection<CommandType> SupportedTypes { get; } =
-        new[] { CommandType.MoveWindowToDesktop, CommandType.MoveWindowLeft, CommandType.MoveWindowRight, CommandType.SwitchToDesktop, CommandType.TogglePinWindow };
+        new[] { CommandType.MoveWindowToDesktop, CommandType.MoveWindowLeft, CommandType.MoveWindowRight, CommandType.SwitchToDesktop, CommandType.TogglePinWindow, CommandType.TogglePinApplication };
 
     /// <summary>
     /// The logger and the follow setting are optional; without them nothing is logged and a moved
@@ -47,6 +47,7 @@ public sealed class DesktopCommandHandler : ICommandHandler
         CommandType.SwitchToDesktop => _desktops.Capabilities.CanSwitchDesktop,
         CommandType.MoveWindowToDesktop => _desktops.Capabilities.CanMoveWindow,
         CommandType.TogglePinWindow => _desktops.Capabilities.CanPinWindow,
+        CommandType.TogglePinApplication => _desktops.Capabilities.CanPinApplication,
         _ => _desktops.Capabilities.CanMoveWindow && _desktops.Capabilities.CanEnumerateDesktops
     };
 
@@ -64,14 +65,15 @@ public sealed class DesktopCommandHandler : ICommandHandler
         var result = command.Type switch
         {
             CommandType.SwitchToDesktop => Switch(command),
-            CommandType.TogglePinWindow => TogglePin(hwnd),
+            CommandType.TogglePinWindow => TogglePin(hwnd, application: false),
+            CommandType.TogglePinApplication => TogglePin(hwnd, application: true),
             _ => Move(command, hwnd)
         };
 
         return Task.FromResult(result);
     }
 
-    private OperationResult TogglePin(nint hwnd)
+    private OperationResult TogglePin(nint hwnd, bool application)
     {
         if (hwnd == 0 || !_windows.IsWindow(hwnd))
         {
@@ -80,13 +82,15 @@ public sealed class DesktopCommandHandler : ICommandHandler
 
         // Null means the provider cannot tell, and toggling from an unknown state could pin when
         // unpin was meant, so nothing is changed.
-        var pinned = _desktops.IsWindowPinned(hwnd);
+        var pinned = application ? _desktops.IsApplicationPinned(hwnd) : _desktops.IsWindowPinned(hwnd);
         if (pinned is null)
         {
             return OperationResult.NotSupported("Windows will not say whether that window is pinned.");
         }
 
-        return _desktops.SetWindowPinned(hwnd, !pinned.Value);
+        return application
+            ? _desktops.SetApplicationPinned(hwnd, !pinned.Value)
+            : _desktops.SetWindowPinned(hwnd, !pinned.Value);
     }
 
     private OperationResult Switch(CommandDefinition command)
