@@ -121,7 +121,7 @@ public sealed class DropDownTerminal : IDisposable
         // Windows Terminal it falls back to cmd.exe below.
         var program = settings.Shell switch
         {
-            ConsoleShell.Powershell => "powershell.exe",
+            ConsoleShell.PowerShell => "powershell.exe",
             ConsoleShell.PowerShellCore => "pwsh.exe",
             ConsoleShell.Cmd => "",
             ConsoleShell.Custom => settings.CustomCommand.Trim(),

@@ -158,7 +158,7 @@ public sealed class KeyCaptureHook : IDisposable
         if (IsDown(User32.VK_LCONTROL) || IsDown(User32.VK_RCONTROL)) modifiers |= HotkeyModifiers.Control;
         if (IsDown(User32.VK_LMENU) || IsDown(User32.VK_RMENU)) modifiers |= HotkeyModifiers.Alt;
         if (IsDown(User32.VK_LSHIFT) || IsDown(User32.VK_RSHIFT)) modifiers |= HotkeyModifiers.Shift;
-        if (IsDown(User32.VK_LWIN) || IsDown(User32.VK_RWIN)) modifiers |= HotkeyModifiers.Win;
+        if (IsDown(User32.VK_LWIN) || IsDown(User32.VK_RWIN)) modifiers |= HotkeyModifiers.Windows;
         return modifiers;
     }
 

@@ -276,7 +276,7 @@ public sealed class ReservedHotkeyHook : IDisposable
         }
         if (Down(VK_LWIN) || Down(VK_RWIN))
         {
-            modifiers |= HotkeyModifiers.Win;
+            modifiers |= HotkeyModifiers.Windows;
         }
 
         return modifiers;

@@ -178,15 +178,16 @@ public sealed class Win32MessageLoop : IDisposable
                     $"RegisterClassEx failed (error {Marshal.GetLastWin32Error()}).");
             }
 
-            // Parenting to HWND_MESSAGE makes a message-only window: it is never shown and
-            // receives no broadcast messages.
+            // A hidden top-level window rather than a message-only one (HWND_MESSAGE): it is never
+            // shown, and it still receives the broadcasts (WM_DISPLAYCHANGE, WM_POWERBROADCAST)
+            // that the window layouts listen for.
             _hwnd = User32.CreateWindowEx(
                 0,
                 _className,
                 "VirtualDeskManager",
                 0,
                 0, 0, 0, 0,
-                NativeConstants.HWND_MESSAGE,
+                0,
                 0,
                 _instance,
                 0);

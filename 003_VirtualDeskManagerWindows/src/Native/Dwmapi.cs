@@ -228,3 +228,18 @@ public static class Dwmapi
         }
     }
 }
+
+/// <summary>
+/// The properties DwmUpdateThumbnailProperties applies; only those whose DWM_TNP_ bit is set in
+/// dwFlags are read.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct DWM_THUMBNAIL_PROPERTIES
+{
+    public uint dwFlags;
+    public RECT rcDestination;
+    public RECT rcSource;
+    public byte opacity;
+    [MarshalAs(UnmanagedType.Bool)] public bool fVisible;
+    [MarshalAs(UnmanagedType.Bool)] public bool fSourceClientAreaOnly;
+}

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace VirtualDeskManager.Windows.Native;
 
 /// <summary>
@@ -30,4 +32,34 @@ public struct HARDWAREINPUT
     public uint uMsg;
     public ushort wParamL;
     public ushort wParamH;
+}
+
+/// <summary>
+/// One event for SendInput: <see cref="type"/> says which member of the union is meant.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct INPUT
+{
+    public uint type;
+    public InputUnion Union;
+
+    /// <summary>
+    /// The keyboard member of the union, for INPUT_KEYBOARD events.
+    /// </summary>
+    public KEYBDINPUT ki
+    {
+        readonly get => Union.ki;
+        set => Union.ki = value;
+    }
+}
+
+/// <summary>
+/// The three event kinds share one place, so INPUT has the size of the largest, MOUSEINPUT.
+/// </summary>
+[StructLayout(LayoutKind.Explicit)]
+public struct InputUnion
+{
+    [FieldOffset(0)] public MOUSEINPUT mi;
+    [FieldOffset(0)] public KEYBDINPUT ki;
+    [FieldOffset(0)] public HARDWAREINPUT hi;
 }

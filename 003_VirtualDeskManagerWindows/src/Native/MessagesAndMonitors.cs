@@ -27,6 +27,20 @@ public struct POINT
     public int Y;
 }
 
+/// <summary>
+/// Right and Bottom are exclusive: Left 100 and Right 900 give a width of 800.
+/// </summary>
+public struct RECT
+{
+    public int Left;
+    public int Top;
+    public int Right;
+    public int Bottom;
+
+    public readonly int Width => Right - Left;
+    public readonly int Height => Bottom - Top;
+}
+
 public struct SIZE
 {
     public int cx;
@@ -55,4 +69,25 @@ public struct TITLEBARINFO
 
     [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
     public uint[] rgstate;
+}
+
+/// <summary>
+/// The window class that RegisterClassEx takes. cbSize must be set to the structure size, and the
+/// delegate in lpfnWndProc must stay alive for as long as the class is registered.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+public struct WNDCLASSEX
+{
+    public uint cbSize;
+    public uint style;
+    public User32.WndProcDelegate lpfnWndProc;
+    public int cbClsExtra;
+    public int cbWndExtra;
+    public nint hInstance;
+    public nint hIcon;
+    public nint hCursor;
+    public nint hbrBackground;
+    public string? lpszMenuName;
+    public string lpszClassName;
+    public nint hIconSm;
 }

@@ -168,6 +168,9 @@ public static class NativeConstants
     public const uint KEYEVENTF_EXTENDEDKEY = 0x0001;
     public const uint KEYEVENTF_KEYUP = 0x0002;
 
+    // MONITORINFO.dwFlags
+    public const uint MONITORINFOF_PRIMARY = 0x00000001;
+
     // Process access rights
     public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using VirtualDeskManager.Core.Diagnostics;
 
 namespace VirtualDeskManager.Windows.Shell;

@@ -1,6 +1,5 @@
 using System;
 using VirtualDeskManager.Core.Diagnostics;
-using VirtualDeskManager.Core.Messaging;
 using VirtualDeskManager.Windows.Messaging;
 using VirtualDeskManager.Windows.Native;
 
@@ -82,8 +81,8 @@ public sealed class WindowDragTracker : IDisposable
                 NativeConstants.EVENT_SYSTEM_MOVESIZEEND,
                 hmodWinEventProc: 0,
                 _callback,
-                idProcess: 0,
-                idThread: 0,
+                processId: 0,
+                threadId: 0,
                 NativeConstants.WINEVENT_OUTOFCONTEXT | NativeConstants.WINEVENT_SKIPOWNPROCESS);
         });
 
