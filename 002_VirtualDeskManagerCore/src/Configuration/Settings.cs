@@ -424,6 +424,9 @@ public sealed class ConfigurationPaths(string? rootDirectory = null)
 
     public string Languages => Path.Combine(Root, "lang");
 
+    /// <summary>The local history of configuration copies.</summary>
+    public string Backups => Path.Combine(Root, "backups");
+
     /// <summary>
     /// CreateDirectory succeeds when the folder is already there, so this can be called at every
     /// start.
@@ -434,5 +437,6 @@ public sealed class ConfigurationPaths(string? rootDirectory = null)
         // Creating the logs folder also creates the root, but the root is created on its own line
         // too for clarity of order.
         Directory.CreateDirectory(Logs);
+        Directory.CreateDirectory(Backups);
     }
 }

@@ -61,19 +61,20 @@ public sealed class LocalizationService : ILocalizationService, INotifyPropertyC
     /// </summary>
     private readonly object _gate = new();
     /// <summary>
-    /// Cache keyed case-insensitively, so "FR" and "fr" share one loaded catalog; an entry is never
-    /// evicted, so an override file edited after first load is not reread.
+    /// Cache keyed case-insensitively, so "FR" and "fr" share one loaded catalog; it is emptied only
+    /// when the override directory is set, so an override file edited after first load is not reread.
     /// </summary>
     private readonly Dictionary<string, IReadOnlyDictionary<string, string>> _catalogs = new(StringComparer.OrdinalIgnoreCase);
     private IReadOnlyDictionary<string, string> _strings;
     private IReadOnlyDictionary<string, string> _fallback;
+    private string? _overrideDirectory;
 
     /// <summary>Create the service, load English, and start in English.</summary>
     public LocalizationService(string? overrideDirectory = null)
     {
-        OverrideDirectory = overrideDirectory;
+        _overrideDirectory = overrideDirectory;
         // English is loaded before anything else because every other catalog falls back to it;
-        // _fallback is never reassigned afterwards.
+        // _fallback is reassigned only when the override directory is set.
         _fallback = LoadCatalog(FallbackCode);
         _strings = _fallback;
         Current = Find(FallbackCode)!;
@@ -95,7 +96,26 @@ public sealed class LocalizationService : ILocalizationService, INotifyPropertyC
     ];
 
     /// <summary>Where user files live - a folder of '{code}.json' that override the embedded translations key by key. Null to disable.</summary>
-    public string? OverrideDirectory { get; set; }
+    /// <remarks>Setting it reads English and the current language again, so their files apply too.</remarks>
+    public string? OverrideDirectory
+    {
+        get => _overrideDirectory;
+        set
+        {
+            _overrideDirectory = value;
+            lock (_gate)
+            {
+                _catalogs.Clear();
+            }
+            var fallback = LoadCatalog(FallbackCode);
+            var current = LoadCatalog(Current.Code);
+            lock (_gate)
+            {
+                _fallback = fallback;
+                _strings = current;
+            }
+        }
+    }
 
     /// <inheritdoc />
     public LanguageInfo Current { get; private set; }

@@ -93,6 +93,14 @@ public static class RuleFactory
         {
             target.Bounds = extra.Bounds;
         }
+        if (extra.ReuseExistingWindow is not null)
+        {
+            target.ReuseExistingWindow = extra.ReuseExistingWindow;
+        }
+        if (extra.NewInstance is not null)
+        {
+            target.NewInstance = extra.NewInstance;
+        }
     }
 
     private static string FriendlyName(WindowInfo window)
