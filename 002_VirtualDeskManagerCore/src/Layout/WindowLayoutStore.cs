@@ -33,7 +33,8 @@ public static class WindowLayoutStore {
         // pass wins before a looser one can take the same window.
         var matches = new List<PlacementRestore>();
         var usedWindows = new HashSet<nint>();
-        var usedPlacements = new HashSet<WindowPlacement>();
+        // By reference: two saved windows with identical placements are two placements to fill.
+        var usedPlacements = new HashSet<WindowPlacement>(ReferenceEqualityComparer.Instance);
 
         // Passes run strictest first: process, class and exact title; then process and class; then
         // process alone. Reordering them would let a loose match steal a window that had an exact
