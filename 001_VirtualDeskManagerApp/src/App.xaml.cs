@@ -120,7 +120,7 @@ public partial class App : Application
             _tray.PauseRulesChanged += (_, paused) => OnPauseRules(paused);
             _tray.CommandRequested += (_, type) => RunTrayCommand(type);
             _tray.AlwaysOpenHereRequested += (_, _) => RememberActiveWindow();
-            _tray.UpdateRequested += (_, _) => _ = _updates?.InstallAsync(manual: false);
+            _tray.UpdateRequested += (_, _) => _ = _updates?.InstallAsync();
             _tray.VdeskRequested += (_, _) => ShowVdesk();
         }
 
@@ -166,12 +166,12 @@ public partial class App : Application
             () => new Views.DesktopGridWindow(
                 host.VirtualDesktops,
                 host.WindowManager,
-                selfProcessId: (uint)Environment.ProcessId,
-                log: host.Logger,
-                contextMenu: new Overlay.WindowMenu(
+                ownProcessId: (uint)Environment.ProcessId,
+                logger: host.Logger,
+                menu: new Overlay.WindowMenu(
                     host.VirtualDesktops,
                     host.WindowManager,
-                    run: (command, target) => host.ExecuteAsync(command, CommandContext.FromUi(target))),
+                    execute: (command, target) => host.ExecuteAsync(command, CommandContext.FromUi(target))),
                 acciones: new AccionesEscritorios(host)),
             host.Logger);
 
@@ -233,7 +233,7 @@ public partial class App : Application
         _titleBarButton = new TitleBarButtonWindow(
             host.WindowManager,
             host.VirtualDesktops,
-            run: async (command, target) =>
+            execute: async (command, target) =>
             {
                 // ConfigureAwait(false) lets the refresh run off the UI thread; the tracker
                 // reports back through AnchorChanged, which is marshalled below.
@@ -242,10 +242,10 @@ public partial class App : Application
                 host.WindowTracker.Refresh();
                 return result;
             },
-            showAppWindow: ShowMainWindow,
-            settings: () => host.Settings.TitleBarButton,
-            rememberWindows: _remember,
-            showMessage: message => _tray?.Notify("Virtual Desk Manager", message));
+            openSettings: ShowMainWindow,
+            style: () => host.Settings.TitleBarButton,
+            remember: _remember,
+            notify: message => _tray?.Notify("Virtual Desk Manager", message));
 
         host.WindowTracker.AnchorChanged += (_, e) =>
         {
@@ -441,7 +441,7 @@ public partial class App : Application
         _ = Task.Run(async () =>
         {
             var result = await host.ExecuteAsync(new CommandDefinition(type), new CommandContext(CommandSource.Tray, target)).ConfigureAwait(false);
-            if (result.Status == OperationStatus.UnsupportedOperation)
+            if (result.Status == OperationStatus.Unsupported)
             {
                 // Only the unsupported status is reported to the user; other results are ignored
                 // here.

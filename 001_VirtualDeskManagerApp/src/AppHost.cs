@@ -114,12 +114,12 @@ public sealed class AppHost : IDisposable
         WindowManager = new Win32WindowManager(Logger);
         VirtualDesktops = VirtualDesktopServiceFactory.Create(Logger);
 
-        // The wrap-around choice is read once here, so changing DesktopNavigation takes effect
+        // The fallback choice is read once here, so changing DesktopNavigation takes effect
         // only after a restart, not on ReloadConfiguration.
         Navigation = new DesktopNavigationService(
             VirtualDesktops,
             new SendInputDesktopNavigationService(
-                Configuration.Settings.DesktopNavigation == DesktopNavigationMode.WrapAround,
+                Configuration.Settings.DesktopNavigation == DesktopNavigationMode.SendInput,
                 Logger));
 
         DesktopLayout = new DesktopLayoutService(VirtualDesktops, Configuration, Logger);
@@ -138,7 +138,7 @@ public sealed class AppHost : IDisposable
         Commands.Register(new ZoneCommandHandler(WindowManager, () => Configuration.Settings.Zones, ZoneEdges, Logger));
         // The lambda reads WindowLayout when the command runs, so registering it before
         // WindowLayout is assigned is fine.
-        Commands.Register(new WindowLayoutCommandHandler(() => WindowLayout.Restore(explicitRequest: false), Logger));
+        Commands.Register(new WindowLayoutCommandHandler(() => WindowLayout.Restore(automatic: false), Logger));
 
         // ----- hotkeys --------------------------------------------------------
 
@@ -392,9 +392,8 @@ public sealed class AppHost : IDisposable
     {
         var logging = Configuration.Settings.Logging;
 
-        // One level above Critical disables logging entirely, because no message can reach that
-        // threshold.
-        Logger.MinimumLevel = logging.Enabled ? logging.Level : LogLevel.Critical + 1;
+        // None disables logging entirely, because no message can reach that threshold.
+        Logger.MinimumLevel = logging.Enabled ? logging.Level : LogLevel.None;
     }
 
     public void ApplyHotkeys(IEnumerable<HotkeyDefinition> hotkeys)

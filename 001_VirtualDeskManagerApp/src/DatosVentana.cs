@@ -6,11 +6,11 @@ using VirtualDeskManager.Core.Models;
 namespace VirtualDeskManager.App;
 
 /// <summary>Adapts <see cref="AppHost"/> to the boundary the settings window works against.</summary>
-internal sealed class DatosVentana(AppHost host, Action<string> ajustes, object? modeloAjustes = null) : VirtualDeskManager.App.ViewModels.IDatosVentana
+internal sealed class DatosVentana(AppHost host, Action<string?> ajustes, object? modeloAjustes = null) : VirtualDeskManager.App.ViewModels.IDatosVentana
 {
     public void Save() => host.Configuration.SaveSettings();
 
-    public void OpenSettings(string section) => ajustes(section);
+    public void OpenSettings(string? section) => ajustes(section);
 
     public bool Dark
     {
@@ -73,7 +73,7 @@ internal sealed class DatosVentana(AppHost host, Action<string> ajustes, object?
 
     public string? CreateDesktop() => _acciones.Crear();
 
-    public EliminacionEscritorio DescribeRemoval(Guid desktop, int windows) => _acciones.Describir(desktop, windows);
+    public EliminacionEscritorio? DescribeRemoval(Guid desktop, int windows) => _acciones.Describir(desktop, windows);
 
     public string? RemoveDesktop(Guid desktop) => _acciones.Eliminar(desktop);
 

@@ -257,8 +257,8 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
         if (_opening)
         {
             var open = DropDownConsoleLayout.At(_screen, settings, 1);
-            // Only the final placement stacks the console on top; the frames of the slide do not.
-            _terminal.Place(open, stackOnTop: true);
+            // Only the final placement activates the console; the frames of the slide do not.
+            _terminal.Place(open, activate: true);
             _terminal.Focus();
             PlaceGrips(open);
             PlacePin(open);
@@ -286,8 +286,8 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
                 _grips[edge] = grip;
             }
         }
-        // All grips are taken to share one thickness, read from the west grip.
-        var thickness = _grips[ConsoleResizeEdge.W].ThicknessPixels;
+        // All grips are taken to share one thickness, read from the left grip.
+        var thickness = _grips[ConsoleResizeEdge.Left].ThicknessPixels;
         foreach (var (edge, rect) in DropDownConsoleLayout.ResizeGrips(console, _screen, thickness))
         {
             _grips[edge].PlaceAt(rect);
@@ -325,7 +325,7 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
         // The placement is recomputed from the settings, so the dock, the
         // screen, the offset and the animation between them cannot disagree.
         var rect = DropDownConsoleLayout.At(_screen, settings, 1);
-        _terminal.Place(rect, stackOnTop: false);
+        _terminal.Place(rect, activate: false);
         PlaceGrips(rect);
         PlacePin(rect);
     }

@@ -145,7 +145,7 @@ public sealed class ZoneSnapService : IDisposable
         }
 
         var cursor = default( POINT );
-        if ( !User32.GetCursorPos( ref cursor ) ) return;
+        if ( !User32.GetCursorPos( out cursor ) ) return;
 
         var monitor = MonitorAt( cursor.X, cursor.Y );
         if ( monitor is null ) return;

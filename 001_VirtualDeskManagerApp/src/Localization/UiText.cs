@@ -29,7 +29,7 @@ public static class UiText
 
         // Only these two kinds carry a desktop number worth showing; every other kind, or a
         // missing or unreadable "number" value, yields the plain kind text.
-        if ((command.Type is CommandType.PinCurrentWindowToDesktop or CommandType.SwitchDesktop)
+        if ((command.Type is CommandType.MoveWindowToDesktop or CommandType.SwitchToDesktop)
             && command.TryGetInt("number", out var number))
         {
             // With base text "Switch to desktop" and number 3 this gives "Switch to desktop 3".

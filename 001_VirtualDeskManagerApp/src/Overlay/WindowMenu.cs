@@ -23,7 +23,7 @@ public sealed class WindowMenu(IVirtualDesktopService desktops, IWindowManager w
     public MenuItem AlwaysOnTop(IntPtr target, bool isTopMost)
     {
         var item = new MenuItem { Header = Loc.Get("Overlay.AlwaysOnTop"), IsCheckable = true, IsChecked = isTopMost };
-        item.Click += (_, _) => Run(new CommandDefinition(CommandType.SetAlwaysOnTop), target);
+        item.Click += (_, _) => Run(new CommandDefinition(CommandType.ToggleAlwaysOnTop), target);
         return item;
     }
 
@@ -41,7 +41,7 @@ public sealed class WindowMenu(IVirtualDesktopService desktops, IWindowManager w
 
         if (desktops.Capabilities.CanPinWindow)
         {
-            item.Click += (_, _) => Run(new CommandDefinition(CommandType.PinWindow), target);
+            item.Click += (_, _) => Run(new CommandDefinition(CommandType.TogglePinWindow), target);
         }
         else
         {

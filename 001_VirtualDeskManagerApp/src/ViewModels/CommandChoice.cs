@@ -17,5 +17,5 @@ public sealed class CommandChoice
     public string Display { get; }
 
     /// <summary>Ir a un escritorio y mover a un escritorio van seguidos del número del escritorio.</summary>
-    public bool NeedsDesktopNumber => Type is CommandType.GoToDesktop or CommandType.MoveToDesktop;
+    public bool NeedsDesktopNumber => Type is CommandType.SwitchToDesktop or CommandType.MoveWindowToDesktop;
 }

@@ -19,6 +19,8 @@ public sealed class HotkeyEditorViewModel : ObservableObject
     private bool _enabled;
     private CommandChoice _command;
     private int _desktopNumber = 1;
+    /// <summary>What the edited definition carries that the form does not show.</summary>
+    private readonly HotkeyDefinition _source;
     private string _error = "";
 
     public ObservableCollection<CommandChoice> Commands { get; } = new();
@@ -45,9 +47,10 @@ public sealed class HotkeyEditorViewModel : ObservableObject
         var source = existing ?? new HotkeyDefinition
         {
             Modifiers = HotkeyModifiers.Control | HotkeyModifiers.Windows,
-            Command = new CommandDefinition(CommandType.VirtualDeskManager_SwitchNext),
+            Command = new CommandDefinition(CommandType.SwitchDesktopRight),
         };
 
+        _source = source;
         _id = source.Id;
         _primary = source.Primary;
         _alternate = source.Alternate;
@@ -260,8 +263,15 @@ public sealed class HotkeyEditorViewModel : ObservableObject
             AlternateModifiers = _alternate.Modifiers,
             AlternateKey = _alternate.Key,
             Enabled = Enabled,
+            AllowRepeat = _source.AllowRepeat,
             Command = new CommandDefinition(_command.Type),
         };
+
+        // The command's other parameters (a zone hotkey's "zone") stay while the command does.
+        if (_command.Type == _source.Command.Type)
+        {
+            definition.Command.Parameters = new(_source.Command.Parameters);
+        }
 
         if (_command.NeedsDesktopNumber)
         {
@@ -283,7 +293,7 @@ public sealed class HotkeyEditorViewModel : ObservableObject
         {
             // Only the clash check is waived after consent; every other validation issue still
             // blocks the save.
-            issues = issues.Where(i => i != ValidationIssue.HotkeyConflict).ToList();
+            issues = issues.Where(i => i != ValidationIssue.HotkeyDuplicateCombination).ToList();
         }
 
         if (issues.Count > 0)

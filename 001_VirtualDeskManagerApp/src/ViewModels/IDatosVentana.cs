@@ -9,27 +9,27 @@ public interface IDatosVentana
 {
     void Save();
 
-    void OpenSettings(string section);
+    void OpenSettings(string? section = null);
 
     bool Dark { get; set; }
 
     IReadOnlyList<EscritorioDatos> Desktops();
 
-    string SwitchDesktop(System.Guid desktop);
+    string? SwitchDesktop(System.Guid desktop);
 
-    string CreateDesktop();
+    string? CreateDesktop();
 
     /// <summary>
     /// The window count is passed in so the returned description can reflect how many windows the
     /// desktop holds.
     /// </summary>
-    EliminacionEscritorio DescribeRemoval(System.Guid desktop, int windows);
+    EliminacionEscritorio? DescribeRemoval(System.Guid desktop, int windows);
 
-    string RemoveDesktop(System.Guid desktop);
+    string? RemoveDesktop(System.Guid desktop);
 
-    string RenameDesktop(System.Guid desktop, string name);
+    string? RenameDesktop(System.Guid desktop, string name);
 
-    string MoveWindowToDesktop(nint window, System.Guid desktop);
+    string? MoveWindowToDesktop(nint window, System.Guid desktop);
 
-    object Settings { get; }
+    object? Settings { get; }
 }

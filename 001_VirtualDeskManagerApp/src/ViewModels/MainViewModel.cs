@@ -39,6 +39,63 @@ public sealed class MainViewModel : ObservableObject
     // Shown so each action confirms itself.
     private string _lastAction = string.Empty;
 
+    public MainViewModel(AppHost host, Dispatcher dispatcher)
+    {
+        _host = host;
+        _dispatcher = dispatcher;
+        Diary = new DiaryViewModel(host.Logger, dispatcher);
+
+        RefreshDesktopsCommand = new RelayCommand(RefreshDesktops);
+        SaveDesktopNamesCommand = new RelayCommand(SaveDesktopNames);
+        RefreshCommand = new RelayCommand(RefreshEverything);
+        ReloadCommand = new RelayCommand(host.ReloadConfiguration);
+        OpenConfigFolderCommand = new RelayCommand(() => OpenFolder(host.Paths.Root));
+        OpenLogFolderCommand = new RelayCommand(() => OpenFolder(host.Paths.Logs));
+        ToggleAlwaysOnTopCommand = new RelayCommand(ToggleAlwaysOnTop);
+        AddHotkeyCommand = new RelayCommand(AddHotkey);
+        EditHotkeyCommand = new RelayCommand(EditSelectedHotkey, () => SelectedHotkey is not null);
+        DeleteHotkeyCommand = new RelayCommand(DeleteSelectedHotkey, () => SelectedHotkey is not null);
+        AddRuleCommand = new RelayCommand(AddRule);
+        EditRuleCommand = new RelayCommand(EditSelectedRule, () => SelectedRule is not null);
+        DeleteRuleCommand = new RelayCommand(DeleteSelectedRule, () => SelectedRule is not null);
+        BackupNowCommand = new RelayCommand(BackupNow);
+        RestoreBackupCommand = new RelayCommand(RestoreBackup);
+        ExportBackupCommand = new RelayCommand(ExportBackup);
+        ImportBackupCommand = new RelayCommand(ImportBackup);
+        OpenBackupFolderCommand = new RelayCommand(() => OpenFolder(host.Paths.Backups));
+        RestoreLayoutNowCommand = new RelayCommand(RestoreLayoutNow);
+        ForgetLayoutsCommand = new RelayCommand(ForgetLayouts);
+        AddZoneHotkeysCommand = new RelayCommand(AddZoneHotkeys);
+
+        // The saved code is matched without the setter, which would save and apply it again.
+        Languages.Add(LanguageOption.Automatic());
+        foreach (var language in Loc.Instance.AvailableLanguages)
+            Languages.Add(LanguageOption.For(language));
+        _selectedLanguage = Languages.FirstOrDefault(option =>
+            string.Equals(option.Code, host.Settings.Language, StringComparison.OrdinalIgnoreCase)) ?? Languages[0];
+
+        foreach (var preset in ColourPreset.All())
+            ColourPresets.Add(preset);
+        MatchColourPreset();
+
+        // Sets _selectedCloudFolder, which HasCloudFolder reads.
+        BuildCloudFolders();
+        _rulesPaused = host.RuleApplication.Paused;
+
+        RefreshZoneMonitors();
+        RefreshEverything();
+
+        Loc.Instance.LanguageChanged += OnLanguageChanged;
+        host.WindowEvents.ForegroundWindowChanged += OnForegroundChanged;
+        // Saved hotkeys and rules, imports and reloads all raise it, so the lists follow them;
+        // a reload also replaces the settings the zone rows edit.
+        host.ConfigurationChanged += (_, _) => _dispatcher.BeginInvoke(() =>
+        {
+            RefreshZoneMonitors();
+            RefreshEverything();
+        });
+    }
+
     public string Status => Loc.Get("Dashboard.Running");
     public string BackendName => _host.VirtualDesktops.BackendName;
     public string ConfigurationDirectory => _host.Paths.Root;
@@ -129,7 +186,7 @@ public sealed class MainViewModel : ObservableObject
     public ObservableCollection<DesktopRow> Desktops { get; } = new();
     public ObservableCollection<HotkeyRow> Hotkeys { get; } = new();
     public ObservableCollection<RuleRow> Rules { get; } = new();
-    public ObservableCollection<IssueRow> Issues { get; } = new();
+    public ObservableCollection<ConfigurationIssue> Issues { get; } = new();
 
     public ObservableCollection<LanguageOption> Languages { get; } = new();
 
@@ -234,13 +291,13 @@ public sealed class MainViewModel : ObservableObject
 
     public IReadOnlyList<LogLevel> LogLevels { get; } = new[]
     {
-        LogLevel.Info, LogLevel.Warning, LogLevel.Error, LogLevel.Debug,
+        LogLevel.Information, LogLevel.Warning, LogLevel.Error, LogLevel.Debug,
     };
 
     public IReadOnlyList<ConsoleShell> ConsoleShells { get; } = new[]
     {
-        ConsoleShell.PowerShellCore, ConsoleShell.WindowsPowerShell,
-        ConsoleShell.CommandPrompt, ConsoleShell.Custom,
+        ConsoleShell.PowerShellCore, ConsoleShell.PowerShell,
+        ConsoleShell.Cmd, ConsoleShell.Custom,
     };
 
     public bool DropDownConsoleEnabled
@@ -673,7 +730,7 @@ public sealed class MainViewModel : ObservableObject
     {
         Issues.Clear();
         foreach (var issue in _host.Configuration.Issues)
-            Issues.Add(new IssueRow(issue.File, issue.Message));
+            Issues.Add(issue);
     }
 
     public void RefreshDesktops()
@@ -790,7 +847,7 @@ public sealed class MainViewModel : ObservableObject
     {
         // The toggle acts on the foreground window, so the displayed details are read again
         // afterwards.
-        var result = await _host.ExecuteAsync(CommandType.ToggleAlwaysOnTop, CommandSource.Ui);
+        var result = await _host.ExecuteAsync(CommandType.ToggleAlwaysOnTop, CommandSource.UserInterface);
         LastAction = UiText.Describe(result);
         RefreshActiveWindow();
     }
@@ -1348,7 +1405,7 @@ public sealed class MainViewModel : ObservableObject
                 Id = id,
                 Modifiers = HotkeyModifiers.Control | HotkeyModifiers.Alt,
                 Key = HotkeyKey.D1 + (zone - 1),
-                Command = new CommandDefinition(CommandType.PositionInZone),
+                Command = new CommandDefinition(CommandType.MoveWindowToZone),
             };
             // Invariant, so the stored parameter reads the same whatever the user's culture.
             hotkey.Command.Parameters["zone"] = zone.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Threading;
 using VirtualDeskManager.Core.Localization;
-using VirtualDeskManager.Core.Themes;
-using VirtualDeskManager.Platform;
 
 namespace VirtualDeskManager.App.ViewModels;
 
@@ -248,7 +246,7 @@ public sealed class VentanaVdeskViewModel : ObservableObject
     public EscritoriosVista Escritorios { get; }
 
     /// <summary>La configuración de este perfil (#34: Ajustes pasa a página hermana, no diálogo).</summary>
-    public object Ajustes => _datos.Settings;
+    public object? Ajustes => _datos.Settings;
 
     public bool Oscuro
     {

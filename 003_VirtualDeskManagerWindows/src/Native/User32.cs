@@ -188,6 +188,9 @@ public static class User32
     [DllImport("user32.dll")]
     public static extern bool GetCursorPos(out POINT point);
 
+    [DllImport("user32.dll")]
+    public static extern bool DestroyIcon(nint icon);
+
     [DllImport("user32.dll", EntryPoint = "PostMessageW", SetLastError = true)]
     public static extern bool PostMessage(nint hWnd, uint msg, nint wParam, nint lParam);
 

@@ -87,7 +87,7 @@ public static class Escaparate
     private sealed class Ejemplo : IDatosVentana
     {
         public void Save() { }
-        public void OpenSettings(string section) { }
+        public void OpenSettings(string? section) { }
         public bool Dark { get; set; }
         public object? Settings { get; } = null;
 

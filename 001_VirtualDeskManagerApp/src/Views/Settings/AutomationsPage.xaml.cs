@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace VirtualDeskManager.App.Views.Settings;
+
+public partial class AutomationsPage : UserControl
+{
+    /// <summary>
+    /// Only builds the XAML content.
+    /// </summary>
+    public AutomationsPage()
+    {
+        InitializeComponent();
+    }
+}
