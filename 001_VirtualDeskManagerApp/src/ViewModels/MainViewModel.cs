@@ -815,9 +815,8 @@ public sealed class MainViewModel : ObservableObject
             ? _host.VirtualDesktops.GetWindowDesktopId(handle)?.ToString() ?? Loc.Get("Common.Unknown")
             : Loc.Get("Common.Unsupported");
 
-        // Reports "no" whenever pinning is supported; the pinned state itself is not read here.
         ActivePinned = _host.VirtualDesktops.Capabilities.CanPinWindow
-            ? UiText.YesNo(false)
+            ? UiText.YesNo(_host.VirtualDesktops.IsWindowPinned(handle) is true)
             : Loc.Get("Common.Unsupported");
     }
 
