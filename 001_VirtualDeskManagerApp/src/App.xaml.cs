@@ -255,8 +255,11 @@ public partial class App : Application
         };
 
         // Initial refresh so the button gets an anchor without waiting for the tracker's first
-        // event.
-        host.WindowTracker.Refresh();
+        // event; with the button off, nothing would hide it again.
+        if (host.Settings.ShowTitleBarButton)
+        {
+            host.WindowTracker.Refresh();
+        }
     }
 
     private void ShowMainWindow()

@@ -236,6 +236,7 @@ public sealed class AppHost : IDisposable
         ApplyTitleBarButtonSettings();
         // Null-conditional because a reload can happen before Start has created ZoneSnap.
         ZoneSnap?.Apply();
+        TaskbarBadges?.Apply();
         ConfigurationChanged?.Invoke(this, EventArgs.Empty);
     }
 

@@ -93,6 +93,8 @@ public sealed class MainViewModel : ObservableObject
         {
             RefreshZoneMonitors();
             RefreshEverything();
+            // Every setting shown is read from the reloaded settings again.
+            Raise(string.Empty);
         });
     }
 

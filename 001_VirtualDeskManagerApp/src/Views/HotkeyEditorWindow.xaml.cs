@@ -22,6 +22,8 @@ public partial class HotkeyEditorWindow : Window
     public HotkeyEditorWindow(HotkeyEditorViewModel editor, IAppLogger logger)
     {
         InitializeComponent();
+        // The settings editors follow the system's light or dark mode.
+        Settings.FluentTheme.Apply(this);
         _editor = editor;
         DataContext = editor;
 

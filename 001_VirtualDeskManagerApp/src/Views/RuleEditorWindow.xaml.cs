@@ -10,6 +10,8 @@ public partial class RuleEditorWindow : Window
     public RuleEditorWindow(RuleEditorViewModel editor)
     {
         InitializeComponent();
+        // The settings editors follow the system's light or dark mode.
+        Settings.FluentTheme.Apply(this);
         DataContext = editor;
 
         SaveButton.Click += (_, _) =>
