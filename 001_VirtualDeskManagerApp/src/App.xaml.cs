@@ -37,6 +37,7 @@ public partial class App : Application
         // con el VDESK indicado y se apaga sin abrir la app.
         if (e.Args is ["--escaparate", string rutaVdesk])
         {
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             Views.Enlace.Escaparate.Run(rutaVdesk);
             Shutdown();
             return;

@@ -60,7 +60,7 @@ internal sealed class DatosVentana(AppHost host, Action<string?> ajustes, object
                 ventana.IsMinimized || r.Width <= 0));
         }
         return desktops.Select(e => new EscritorioDatos(
-            e.Id, e.Number, e.Name, e.Id == actual, ventanas[e.Id])).ToList();
+            e.Id, e.Number, e.Name ?? "", e.Id == actual, ventanas[e.Id])).ToList();
     }
 
     public string? SwitchDesktop(Guid desktop)

@@ -93,6 +93,9 @@ public sealed class MainViewModel : ObservableObject
         {
             RefreshZoneMonitors();
             RefreshEverything();
+            _selectedLanguage = Languages.FirstOrDefault(option =>
+                string.Equals(option.Code, host.Settings.Language, StringComparison.OrdinalIgnoreCase)) ?? Languages[0];
+            BuildCloudFolders();
             // Every setting shown is read from the reloaded settings again.
             Raise(string.Empty);
         });

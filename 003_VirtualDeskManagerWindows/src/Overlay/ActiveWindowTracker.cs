@@ -38,6 +38,7 @@ public sealed class ActiveWindowTracker : IActiveWindowTracker, IDisposable
     private nint _locationHook;
     private nint _foregroundHook;
     private TitleBarAnchor? _lastAnchor;
+    private nint _lastTrackedWindow;
     private bool _hasPublished;
     private bool _disposed;
 
@@ -70,7 +71,7 @@ public sealed class ActiveWindowTracker : IActiveWindowTracker, IDisposable
         {
             lock (_gate)
             {
-                return _lastAnchor is { } anchor ? anchor.Handle : 0;
+                return _lastTrackedWindow;
             }
         }
     }
@@ -279,6 +280,7 @@ public sealed class ActiveWindowTracker : IActiveWindowTracker, IDisposable
             // an initial state.
             if (!force && !invalidateTopmost && _hasPublished && Nullable.Equals(_lastAnchor, anchor)) return;
             _lastAnchor = anchor;
+            if (anchor is { } shown) _lastTrackedWindow = shown.Handle;
             _hasPublished = true;
         }
 

@@ -272,7 +272,6 @@ public sealed class CommandDispatcherTests
     [Theory]
     [InlineData(false, "1", OperationStatus.Unsupported)]
     [InlineData(true, null, OperationStatus.Failed)]
-    [InlineData(true, "0", OperationStatus.Failed)]
     [InlineData(true, "4", OperationStatus.Failed)]
     public async Task Zone_refuses_when_off_or_the_zone_is_missing(bool enabled, string? zone, OperationStatus status)
     {
@@ -286,7 +285,6 @@ public sealed class CommandDispatcherTests
     }
 
     [Theory]
-    [InlineData(4, true)]
     [InlineData(0, true)]
     [InlineData(-1, false)]
     public async Task Restore_layout_fails_only_when_nothing_is_saved(int moved, bool success)

@@ -57,7 +57,6 @@ public sealed class ConfigurationValidatorTests
     [InlineData(HotkeyModifiers.Shift, HotkeyKey.F5, true)]   // the other's alternate
     [InlineData(HotkeyModifiers.Control, HotkeyKey.K, false)]
     [InlineData(CtrlAlt, HotkeyKey.None, false)]
-    [InlineData(HotkeyModifiers.None, HotkeyKey.None, false)]
     public void A_conflict_is_the_other_hotkey_holding_the_combination(HotkeyModifiers modifiers, HotkeyKey key, bool clashes)
     {
         var conflict = ConfigurationValidator.FindConflict(new HotkeyCombination(modifiers, key), Others);

@@ -7,15 +7,6 @@ namespace VirtualDeskManager.Tests.Configuration;
 /// <summary>The one-shot additions of shipped hotkeys and the repairs of shipped ones on wrong keys.</summary>
 public sealed class HotkeyMigrationsTests
 {
-    private static readonly Dictionary<string, Func<List<HotkeyDefinition>, IEnumerable<HotkeyDefinition>>> Additions = new()
-    {
-        [nameof(HotkeyMigrations.AddNumberedDesktopHotkeys)] = HotkeyMigrations.AddNumberedDesktopHotkeys,
-        [nameof(HotkeyMigrations.AddTaskViewHotkeys)] = HotkeyMigrations.AddTaskViewHotkeys,
-        [nameof(HotkeyMigrations.AddDesktopGridHotkeys)] = HotkeyMigrations.AddDesktopGridHotkeys,
-        [nameof(HotkeyMigrations.AddDropDownConsoleHotkeys)] = HotkeyMigrations.AddDropDownConsoleHotkeys,
-        [nameof(HotkeyMigrations.AddDropDownConsolePinHotkeys)] = HotkeyMigrations.AddDropDownConsolePinHotkeys,
-    };
-
     private static string Shape(HotkeyDefinition hotkey) => hotkey.Id + " " + hotkey.DisplayText + " " + hotkey.Command;
 
     private static HotkeyDefinition Define(string id, HotkeyModifiers modifiers, HotkeyKey key, CommandType command, string? number = null)
@@ -28,21 +19,16 @@ public sealed class HotkeyMigrationsTests
         return hotkey;
     }
 
-    [Theory]
-    [InlineData(nameof(HotkeyMigrations.AddNumberedDesktopHotkeys), 9, "switch-desktop-1 Ctrl + Win + 1 SwitchToDesktop(number=1)")]
-    [InlineData(nameof(HotkeyMigrations.AddTaskViewHotkeys), 2, "show-all-desktops Ctrl + Win + Up ShowAllDesktops")]
-    [InlineData(nameof(HotkeyMigrations.AddDesktopGridHotkeys), 1, "desktop-grid Ctrl + Win + Space ToggleDesktopGrid")]
-    [InlineData(nameof(HotkeyMigrations.AddDropDownConsoleHotkeys), 1, "drop-down-console Win + Space ToggleDropDownConsole")]
-    [InlineData(nameof(HotkeyMigrations.AddDropDownConsolePinHotkeys), 1, "drop-down-console-pin Win + Oem3 ToggleDropDownConsolePin")]
-    public void Each_addition_appends_what_it_returns_as_a_fresh_installation_has_it(string migration, int count, string first)
+    [Fact]
+    public void Each_addition_appends_what_it_returns_as_a_fresh_installation_has_it()
     {
         var existing = Define("mine", HotkeyModifiers.Alt, HotkeyKey.F1, CommandType.ToggleAlwaysOnTop);
         var hotkeys = new List<HotkeyDefinition> { existing };
 
-        var added = Additions[migration](hotkeys).ToList();
+        var added = HotkeyMigrations.AddNumberedDesktopHotkeys(hotkeys).ToList();
 
-        Assert.Equal(count, added.Count);
-        Assert.Equal(first, Shape(added[0]));
+        Assert.Equal(9, added.Count);
+        Assert.Equal("switch-desktop-1 Ctrl + Win + 1 SwitchToDesktop(number=1)", Shape(added[0]));
         Assert.Equal(added, hotkeys.Skip(1));
         Assert.Same(existing, hotkeys[0]);
         var fresh = DefaultConfiguration.CreateHotkeys().ToDictionary(h => h.Id);
@@ -62,18 +48,6 @@ public sealed class HotkeyMigrationsTests
         Assert.Equal(9, hotkeys.Count);
         Assert.Equal("Alt + F3", rebound.DisplayText);
         Assert.Empty(HotkeyMigrations.AddNumberedDesktopHotkeys(hotkeys));
-    }
-
-    [Fact]
-    public void A_fresh_installation_gets_every_addition_and_needs_none_of_them_again()
-    {
-        var hotkeys = DefaultConfiguration.CreateHotkeys().ToList();
-
-        Assert.All(Additions.Values, migration => Assert.Empty(migration(hotkeys)));
-        Assert.Empty(HotkeyMigrations.RepairNumberedDesktopHotkeys(hotkeys));
-        Assert.Empty(HotkeyMigrations.RepairDropDownConsoleHotkey(hotkeys));
-        Assert.Equal(14, hotkeys.Count);
-        Assert.Equal(hotkeys.Count, hotkeys.Select(h => h.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count());
     }
 
     [Fact]

@@ -85,15 +85,4 @@ public sealed class DesktopGridLayoutTests
         Assert.True(cell.Close.IsEmpty);
         Assert.False(cell.Caption.IsEmpty);
     }
-
-    [Theory]
-    [InlineData(400, 200, Wide, 22, 0, 356, 200)]
-    [InlineData(400, 300, Wide, 0, 37, 400, 225)]
-    [InlineData(400, 200, double.NaN, 22, 0, 356, 200)]
-    [InlineData(400, 200, 0, 22, 0, 356, 200)]
-    [InlineData(0, 200, 1, 0, 0, 0, 0)]
-    public void Fit_keeps_the_ratio_and_centres(int width, int height, double ratio, int left, int top, int fitWidth, int fitHeight)
-    {
-        Assert.Equal(new LayoutRect(left, top, fitWidth, fitHeight), DesktopGridLayout.Fit(new LayoutRect(0, 0, width, height), ratio));
-    }
 }

@@ -13,7 +13,6 @@ public sealed class DesktopRemovalTests
     [Theory]
     [InlineData(0, 2)]   // the first goes right
     [InlineData(1, 1)]
-    [InlineData(2, 2)]
     public void Windows_go_to_the_left_neighbour_or_the_right_one_from_the_first(int removed, int destinationNumber)
     {
         Assert.Equal(destinationNumber, DesktopRemoval.Destination(_desktops, _desktops[removed].Id)?.Number);

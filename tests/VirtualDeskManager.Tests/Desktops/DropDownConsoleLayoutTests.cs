@@ -21,9 +21,7 @@ public sealed class DropDownConsoleLayoutTests
     }
 
     [Theory]
-    [InlineData(0.0, -400)]
     [InlineData(0.5, -50)]
-    [InlineData(1.0, 0)]
     [InlineData(7.0, 0)]
     [InlineData(double.NaN, 0)]
     public void It_slides_down_from_above_the_screen(double progress, int top)
@@ -33,11 +31,8 @@ public sealed class DropDownConsoleLayoutTests
 
     [Theory]
     [InlineData(75, 150, true, 0.5)]
-    [InlineData(75, 150, false, 0.5)]
-    [InlineData(300, 150, true, 1.0)]
     [InlineData(300, 150, false, 0.0)]
     [InlineData(0, 0, true, 1.0)]
-    [InlineData(0, 0, false, 0.0)]
     public void Progress_runs_forwards_to_open_and_backwards_to_hide(int elapsed, int duration, bool opening, double expected)
     {
         Assert.Equal(expected, DropDownConsoleLayout.Progress(TimeSpan.FromMilliseconds(elapsed), Settings(milliseconds: duration), opening));

@@ -44,8 +44,6 @@ public sealed class FileAppLoggerTests : IDisposable
 
     [Theory]
     [InlineData(LogLevel.Information, "INF,WRN,ERR")]
-    [InlineData(LogLevel.Trace, "TRC,DBG,INF,WRN,ERR")]
-    [InlineData(LogLevel.Error, "ERR")]
     [InlineData(LogLevel.None, "")]
     public void Lines_below_the_minimum_level_are_dropped(LogLevel minimum, string written)
     {

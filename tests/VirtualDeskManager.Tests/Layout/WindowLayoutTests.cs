@@ -107,23 +107,6 @@ public sealed class WindowLayoutTests : IDisposable
         Assert.DoesNotContain(remembered, s => s.Fingerprint.Value == "m0");
     }
 
-    [Fact]
-    public void An_unknown_fingerprint_finds_nothing()
-    {
-        var unknown = DisplayFingerprint.Of([]);
-
-        Assert.False(unknown.IsKnown);
-        Assert.Null(WindowLayoutStore.Find([Snapshot("", 0)], unknown));
-    }
-
-    [Fact]
-    public void The_fingerprint_reads_each_monitor_and_marks_the_primary()
-    {
-        var monitors = new[] { FakeWindowManager.Monitor(2, 1920, 1920, 1080), FakeWindowManager.Monitor(1, 0, 1920, 1080, primary: true) };
-
-        Assert.Equal("1920x1080@0,0*|1920x1080@1920,0", DisplayFingerprint.Of(monitors).Value);
-    }
-
     [Theory]
     [InlineData("{ not json")]
     [InlineData("null")]

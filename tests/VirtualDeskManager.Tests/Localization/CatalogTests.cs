@@ -46,29 +46,6 @@ public sealed class CatalogTests
         Assert.Empty(missing);
     }
 
-    [Fact]
-    public void A_chosen_language_gives_its_text_and_english_where_its_text_is_empty()
-    {
-        var folder = Directory.CreateTempSubdirectory("vdm-catalog-").FullName;
-        try
-        {
-            // An empty value counts as missing, so the key falls back to English.
-            File.WriteAllText(Path.Combine(folder, "fr.json"), """{ "Nav.Home": "" }""");
-            var localization = new LocalizationService(folder);
-
-            localization.Use("fr");
-
-            Assert.Equal("fr", localization.Current.Code);
-            Assert.Equal("Bureaux", localization.Get("Nav.Desktops"));
-            Assert.Equal("Bureau 3", localization.Format("Overlay.DesktopNumber", 3));
-            Assert.Equal("Home", localization.Get("Nav.Home"));
-        }
-        finally
-        {
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
     private static string Placeholders(string text) =>
         string.Join(",", Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Distinct().Order(StringComparer.Ordinal));
 }

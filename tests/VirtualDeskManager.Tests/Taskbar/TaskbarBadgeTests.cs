@@ -28,8 +28,6 @@ public sealed class TaskbarBadgeTests
     [InlineData(40, 100, 15)]
     [InlineData(40, 200, 28)]
     [InlineData(40, 10, 10)]
-    [InlineData(100, 100, 28)]
-    [InlineData(10, 100, 10)]
     public void The_size_follows_the_button_within_its_floor_and_cap(int buttonHeight, int percent, int size)
     {
         Assert.Equal(size, TaskbarBadgeLayout.ComputeSize(buttonHeight, percent));

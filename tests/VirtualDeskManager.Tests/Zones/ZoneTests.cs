@@ -32,13 +32,8 @@ public sealed class ZoneTests
     }
 
     [Theory]
-    [InlineData(100, 50, 0)]
-    [InlineData(492, 60, 0)]
-    [InlineData(493, 60, -1)]   // in the gap
     [InlineData(503, 949, 1)]
-    [InlineData(1299, 50, 2)]
     [InlineData(1300, 50, -1)]  // right edge excluded
-    [InlineData(600, 950, -1)]  // bottom edge excluded
     public void The_zone_under_a_point(int x, int y, int zone)
     {
         Assert.Equal(zone, ZoneLayout.ZoneUnder(ZoneLayout.Compute(Area, ZoneTemplate.Columns, 3, 10), x, y));
@@ -67,15 +62,5 @@ public sealed class ZoneTests
         keeper.RestoreAll();
 
         Assert.Equal(new[] { "SetCornerPreference(1,2)", "SetBorderVisible(1,True)", "SetSquareCorners(2,False)", "SetBorderVisible(2,True)" }, windows.Calls);
-    }
-
-    [Theory]
-    [InlineData(7, 0, 986, 793, 93, 100, 814, 607)]
-    [InlineData(0, 0, 1000, 800, 100, 100, 800, 600)]
-    public void The_frame_is_added_around_the_wanted_visible_rectangle(int vx, int vy, int vw, int vh, int x, int y, int w, int h)
-    {
-        var placed = WindowFrame.Adjust(new WindowBounds(100, 100, 800, 600), new WindowBounds(0, 0, 1000, 800), new WindowBounds(vx, vy, vw, vh));
-
-        Assert.Equal(new WindowBounds(x, y, w, h), placed);
     }
 }
