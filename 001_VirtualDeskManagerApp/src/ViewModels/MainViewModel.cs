@@ -96,6 +96,7 @@ public sealed class MainViewModel : ObservableObject
             _selectedLanguage = Languages.FirstOrDefault(option =>
                 string.Equals(option.Code, host.Settings.Language, StringComparison.OrdinalIgnoreCase)) ?? Languages[0];
             BuildCloudFolders();
+            MatchColourPreset();
             // Every setting shown is read from the reloaded settings again.
             Raise(string.Empty);
         });
