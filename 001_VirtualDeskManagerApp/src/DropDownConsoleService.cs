@@ -49,6 +49,11 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
     // The screen the console slides on, captured when it is summoned.
     private LayoutRect _screen;
     private bool _opening;
+
+    // Where the slide stands, from 0 closed to 1 open, and the part of a slide already behind it
+    // when the clock restarted, so a new slide takes up from there.
+    private double _progress;
+    private TimeSpan _head;
     private bool _disposed;
 
     // When the console last placed itself, to tell the focus it just asked for
@@ -168,8 +173,9 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
             _screen = Screen(settings);
             // Only a closed console is first placed at progress zero, off the edge; an open one,
             // or one sliding shut, slides from where it is.
-            if (!IsOpen)
+            if (!IsOpen && !_timer.IsEnabled)
             {
+                _progress = 0;
                 var closed = DropDownConsoleLayout.At(_screen, settings, 0);
                 _terminal.Place(closed, false);
                 PlacePin(closed);
@@ -213,9 +219,11 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
         // fully open.
         HideGrips();
         _opening = opening;
-        // The clock restarts on each direction change, so progress is measured from this call.
+        // The clock restarts on each call, ahead by the part of the slide the console has already
+        // made, so an open console or one turning back mid-slide carries on from where it is.
         _clock.Restart();
         var settings = Current();
+        _head = TimeSpan.FromMilliseconds((opening ? _progress : 1 - _progress) * Math.Max(0, settings.AnimationMilliseconds));
         // A zero or negative duration skips the timer and lands straight on the end position.
         if (settings.AnimationMilliseconds <= 0)
         {
@@ -239,7 +247,8 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
             HideGrips();
             return;
         }
-        var progress = DropDownConsoleLayout.Progress(_clock.Elapsed, settings, _opening);
+        var progress = DropDownConsoleLayout.Progress(_head + _clock.Elapsed, settings, _opening);
+        _progress = progress;
         var rect = DropDownConsoleLayout.At(_screen, settings, progress);
         _terminal.Place(rect, false);
         PlacePin(rect);
@@ -254,6 +263,7 @@ public sealed class DropDownConsoleService : IDropDownConsole, IDisposable
     private void Finish(DropDownConsoleSettings settings)
     {
         Stop();
+        _progress = _opening ? 1 : 0;
         if (_opening)
         {
             var open = DropDownConsoleLayout.At(_screen, settings, 1);

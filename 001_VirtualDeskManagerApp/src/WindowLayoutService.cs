@@ -167,8 +167,10 @@ public sealed class WindowLayoutService : IDisposable
         {
             var bounds = move.Placement.Bounds;
 
-            // A window can be maximised; it has to be restored before it will move.
-            if ( move.Placement.State != VirtualDeskManager.Core.Models.WindowVisualState.Maximized )
+            // A window can be maximised; it has to be restored before it will move, also when it is
+            // to be maximised again, maybe on another monitor.
+            if ( move.Placement.State != VirtualDeskManager.Core.Models.WindowVisualState.Maximized
+                || windows.First( window => window.Handle == move.Handle ).IsMaximized )
                 _windows.SetWindowState( move.Handle, VirtualDeskManager.Core.Models.WindowVisualState.Normal );
 
             var result = _windows.MoveWindow( move.Handle, bounds.X, bounds.Y, bounds.Width, bounds.Height );

@@ -877,6 +877,9 @@ public partial class DesktopGridWindow : Window
 
     private void OnMouseDown(object sender, MouseButtonEventArgs e)
     {
+        // A new press ends any earlier one, whose release may never have reached the grid: hidden
+        // before it came, the grid would otherwise swallow the first click after it shows again.
+        _closedFromCross = false;
         var position = e.GetPosition(Surface);
         _pressedAt = position;
         var closing = CloseButtonAt(position);

@@ -261,12 +261,14 @@ public sealed class JsonConfigurationService : IConfigurationService
 
     private void WriteFile<T>(string path, T value)
     {
+        var changing = false;
         try
         {
             Paths.EnsureCreated();
             // History is told before anything is written, so the previous file contents can still
             // be captured.
             History?.BeforeChange();
+            changing = true;
             var json = JsonSerializer.Serialize(value, SerializerOptions);
             // Writing to a temporary file and then moving it over the target means a crash
             // mid-write never leaves a half-written configuration file.
@@ -274,13 +276,19 @@ public sealed class JsonConfigurationService : IConfigurationService
             File.WriteAllText(temp, json);
             File.Move(temp, path, overwrite: true);
             _logger.Debug("ConfigurationSaved", ("File", Path.GetFileName(path)));
-            History?.AfterChange();
         }
         catch (Exception ex)
         {
-            // A failed write is reported as an issue and AfterChange is skipped, so a history
-            // entry opened by BeforeChange may be left unfinished.
             AddIssue(path, "The file could not be written: " + ex.Message);
+        }
+        finally
+        {
+            // A failed write is reported as an issue and still closes the history entry that
+            // BeforeChange opened.
+            if (changing)
+            {
+                History?.AfterChange();
+            }
         }
     }
 

@@ -78,11 +78,12 @@ public static class DesktopGridLayout
         var newDesktop = new LayoutRect(0, 0, 0, 0);
         var newDesktopWidth = options.NewDesktopColumnWidth > 0 ? options.NewDesktopColumnWidth + options.ColumnGap : 0;
         // The new-desktop column is reserved only if every desktop column can still be at least
-        // NewDesktopColumnWidth wide. For example, with an area 1000 wide, a NewDesktopColumnWidth
-        // of 200 and a gap of 16, the column reserves 216. The remaining 784 is enough for three
-        // desktops (600) but not for four (800), so with four desktops no new-desktop column
-        // appears.
-        if (newDesktopWidth > 0 && area.Width - newDesktopWidth >= columns.Count * options.NewDesktopColumnWidth)
+        // NewDesktopColumnWidth wide, with the gaps between them. For example, with an area 1000
+        // wide, a NewDesktopColumnWidth of 200 and a gap of 16, the column reserves 216. The
+        // remaining 784 is enough for three desktops (600 and two gaps, 632) but not for four
+        // (848), so with four desktops no new-desktop column appears.
+        if (newDesktopWidth > 0
+            && area.Width - newDesktopWidth >= columns.Count * options.NewDesktopColumnWidth + (columns.Count - 1) * options.ColumnGap)
         {
             newDesktop = new LayoutRect(area.Right - options.NewDesktopColumnWidth, area.Top, options.NewDesktopColumnWidth, area.Height);
             area = new LayoutRect(area.Left, area.Top, area.Width - newDesktopWidth, area.Height);

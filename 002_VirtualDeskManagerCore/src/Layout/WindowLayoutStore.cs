@@ -36,6 +36,20 @@ public static class WindowLayoutStore {
         // By reference: two saved windows with identical placements are two placements to fill.
         var usedPlacements = new HashSet<WindowPlacement>(ReferenceEqualityComparer.Instance);
 
+        // A window of the process already at a placement keeps it, with nothing to move, so no
+        // other window of that process is moved on top of it.
+        foreach (var placement in snapshot.Placements) {
+            var inPlace = windows.FirstOrDefault(candidate =>
+                !usedWindows.Contains(candidate.Handle)
+                && !candidate.IsMinimized
+                && !IsWorthMoving(candidate, placement)
+                && SameProcess(candidate, placement));
+            if (inPlace is not null) {
+                usedWindows.Add(inPlace.Handle);
+                usedPlacements.Add(placement);
+            }
+        }
+
         // Passes run strictest first: process, class and exact title; then process and class; then
         // process alone. Reordering them would let a loose match steal a window that had an exact
         // one.
@@ -54,8 +68,8 @@ public static class WindowLayoutStore {
                     continue;
                 }
 
-                // A window already in place or minimized is never claimed, so it stays free for no
-                // placement and the placement may fall to a later, looser candidate.
+                // A minimized window is never claimed, so the placement may fall to a later, looser
+                // candidate; a window in place was claimed above.
                 var window = windows.FirstOrDefault(candidate =>
                     !usedWindows.Contains(candidate.Handle)
                     && IsWorthMoving(candidate, placement)

@@ -151,13 +151,14 @@ public sealed class LocalizationService : ILocalizationService, INotifyPropertyC
         }
 
         // A key the current language lacks is a key it has not translated *yet*, and the honest translation of that is English.
-        if (current.TryGetValue(key, out var translated) && translated.Length > 0)
+        if (current.TryGetValue(key, out var translated) && translated is { Length: > 0 })
         {
             return translated;
         }
 
         // And a key English lacks is a key nobody has written, which is the one case where the key itself is the most useful thing left to say.
-        return fallback.TryGetValue(key, out var english) ? english : key;
+        // A key whose text a catalog left null counts as not written.
+        return fallback.GetValueOrDefault(key) ?? key;
     }
 
     /// <inheritdoc />

@@ -303,7 +303,9 @@ public sealed class RuleEngine : IRuleEngine
         // both add the rule to the invalid list.
         lock (_gate)
         {
-            if (_regexCache.TryGetValue(pattern, out var cached))
+            // A pattern that failed is compiled again for a rule not yet listed as invalid, so every
+            // rule sharing it is reported.
+            if (_regexCache.TryGetValue(pattern, out var cached) && (cached is not null || _invalidRules.Contains(rule)))
             {
                 return cached;
             }

@@ -170,6 +170,10 @@ public sealed class WindowActions
         {
             parts.Add(reuse ? "reuse the open window" : "always a new window");
         }
+        if (NewInstance is { } newInstance)
+        {
+            parts.Add(newInstance ? "always a new instance" : "not always a new instance");
+        }
         return parts.Count == 0 ? "(no actions)" : string.Join(", ", parts);
     }
 }

@@ -80,6 +80,8 @@ public sealed class DropDownTerminal : IDisposable
         // One second of slack so a host process whose start time rounds just before the launch
         // still counts as a stray if no window appears.
         var since = DateTime.Now.AddSeconds(-1);
+        // A console closed by its user leaves the earlier process object behind.
+        _process?.Dispose();
         try
         {
             _process = Process.Start(new ProcessStartInfo { FileName = program, Arguments = arguments, UseShellExecute = false });
@@ -358,6 +360,9 @@ public sealed class DropDownTerminal : IDisposable
         {
             User32.SetWindowLongPtr(Handle, User32.GWL_STYLE, (nint)_originalStyle);
             User32.SetWindowLongPtr(Handle, User32.GWL_EXSTYLE, (nint)_originalExStyle);
+            // Place made the console topmost; an ordinary window does not stay above all others.
+            User32.SetWindowPos(Handle, NativeConstants.HWND_NOTOPMOST, 0, 0, 0, 0,
+                NativeConstants.SWP_NOMOVE | NativeConstants.SWP_NOSIZE | User32.SWP_NOACTIVATE);
             // The window is shown again because Hide may have left it invisible, and with its
             // styles restored it becomes an ordinary window.
             User32.ShowWindow(Handle, User32.SW_SHOWNORMAL);
@@ -372,8 +377,9 @@ public sealed class DropDownTerminal : IDisposable
 
     /// <summary>
     ///     Closes the console host processes left behind when no console window appeared: those
-    ///     started since the given time that own no window. Windows Terminal itself is left alone,
-    ///     because it is a shared application whose other windows and tabs would close with it.
+    ///     the started process started since the given time that own no window. Windows Terminal
+    ///     itself is left alone, because it is a shared application whose other windows and tabs
+    ///     would close with it, and so are the hosts of every other console.
     /// </summary>
     private void KillStrays(DateTime since)
     {
@@ -393,9 +399,11 @@ public sealed class DropDownTerminal : IDisposable
             {
                 try
                 {
-                    // Only hosts started since the launch that own no window are closed; older
-                    // hosts and those with a window belong to other consoles.
-                    if (process.StartTime >= since && process.MainWindowHandle == 0)
+                    // Only hosts the started process began since the launch that own no window are
+                    // closed; older hosts, those with a window and those of other programs belong to
+                    // other consoles.
+                    if (process.StartTime >= since && process.MainWindowHandle == 0
+                        && Kernel32.GetParentProcessId((uint)process.Id) is { } parent && parent == _process?.Id)
                     {
                         process.Kill(entireProcessTree: true);
                         _logger.Debug(

@@ -123,6 +123,11 @@ public sealed class WinEventWindowEventService : IWindowEventService
             _logger.Error("NativeApiError",
                 "SetWinEventHook failed; automatic rules will not react to new windows.",
                 ("Error", lastError));
+            // The worker started above ends again, so a retried Start is the channel's only reader.
+            _cancellation.Cancel();
+            _cancellation.Dispose();
+            _cancellation = null;
+            _worker = null;
             return;
         }
 

@@ -24,10 +24,12 @@ namespace VirtualDeskManager.Windows.Hotkeys;
 public sealed class HotkeyManager : IHotkeyManager
 {
     /// <summary>
-    /// Native IDs start here and only ever increase, so an ID freed by unregistering is never
-    /// handed out again within this instance.
+    /// Native IDs start here and increase up to <see cref="LastNativeId"/>, the top of the range
+    /// RegisterHotKey takes from an application, then start here again, passing over IDs still in
+    /// use.
     /// </summary>
     private const int FirstNativeId = 0xB000;
+    private const int LastNativeId = 0xBFFF;
 
     private readonly Win32MessageLoop _loop;
     private readonly IAppLogger _logger;
@@ -91,6 +93,10 @@ public sealed class HotkeyManager : IHotkeyManager
             return false;
         }
 
+        // Re-registering an ID first drops its old native IDs and hooked entries, so a changed,
+        // disabled or invalid shortcut never leaves the previous combination active.
+        Unregister(hotkey.Id);
+
         if (!hotkey.Enabled)
         {
             Record(hotkey, registered: false, error: "Disabled in hotkeys.json.");
@@ -103,10 +109,6 @@ public sealed class HotkeyManager : IHotkeyManager
             _logger.Warn("HotkeyRegistrationFailed", ("Id", hotkey.Id), ("Reason", "invalid"));
             return false;
         }
-
-        // Re-registering an ID first drops its old native IDs and hooked entries, so a changed
-        // shortcut never leaves the previous combination active.
-        Unregister(hotkey.Id);
 
         // The alternate combination registers exactly like the primary: one hotkey, several
         // native IDs. Track them all under the same hotkey ID so unregistering removes both.
@@ -141,7 +143,12 @@ public sealed class HotkeyManager : IHotkeyManager
         lock (_gate)
         {
             // The ID is consumed even when registration fails, so IDs can have gaps.
-            nativeId = _nextNativeId++;
+            do
+            {
+                nativeId = _nextNativeId;
+                _nextNativeId = nativeId == LastNativeId ? FirstNativeId : nativeId + 1;
+            }
+            while (_byNativeId.ContainsKey(nativeId));
         }
 
         // Clear any caller-supplied no-repeat bit so AllowRepeat alone decides whether it is set.

@@ -121,9 +121,9 @@ public sealed class Win32MessageLoop : IDisposable
 
         if (!User32.PostMessage(_hwnd, WM_INVOKE, 0, 0))
         {
-            // The item stays in the queue after a failed post; a later drain would run it and set
-            // the now-disposed event.
-            item.Dispose();
+            // The item stays in the queue after a failed post, so it is cancelled rather than
+            // disposed: a later drain skips its action and its Set still has a live event.
+            item.Cancel();
             throw new InvalidOperationException("The work item could not be posted to the message loop.");
         }
 
@@ -313,6 +313,7 @@ public sealed class Win32MessageLoop : IDisposable
     private sealed class WorkItem : IDisposable
     {
         private readonly Action _action;
+        private volatile bool _cancelled;
 
         public WorkItem(Action action)
         {
@@ -323,11 +324,13 @@ public sealed class Win32MessageLoop : IDisposable
 
         public Exception? Error { get; private set; }
 
+        public void Cancel() => _cancelled = true;
+
         public void Run()
         {
             try
             {
-                _action();
+                if (!_cancelled) _action();
             }
             catch (Exception exception)
             {

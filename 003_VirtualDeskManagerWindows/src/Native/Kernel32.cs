@@ -4,7 +4,7 @@ using System.Text;
 namespace VirtualDeskManager.Windows.Native;
 
 /// <summary>
-/// P/Invoke declarations for kernel32.dll.
+/// P/Invoke declarations for kernel32.dll, and the one ntdll.dll call that reads a process's parent.
 /// </summary>
 public static class Kernel32
 {
@@ -49,5 +49,36 @@ public static class Kernel32
             return QueryFullProcessImageName(process, 0, builder, ref size) ? builder.ToString() : "";
         }
         finally { CloseHandle(process); }
+    }
+
+    [DllImport("ntdll.dll")]
+    private static extern int NtQueryInformationProcess(nint process, int informationClass, out PROCESS_BASIC_INFORMATION information, int length, out int returnLength);
+
+    /// <summary>
+    /// The id of the process that started the given one, or null when it cannot be read.
+    /// </summary>
+    public static uint? GetParentProcessId(uint processId)
+    {
+        var process = OpenProcess(NativeConstants.PROCESS_QUERY_LIMITED_INFORMATION, false, processId);
+        if (process == 0) return null;
+        try
+        {
+            // Class 0 is ProcessBasicInformation; a status of 0 is success.
+            return NtQueryInformationProcess(process, 0, out var information, Marshal.SizeOf<PROCESS_BASIC_INFORMATION>(), out _) == 0
+                ? (uint)information.InheritedFromUniqueProcessId
+                : null;
+        }
+        finally { CloseHandle(process); }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct PROCESS_BASIC_INFORMATION
+    {
+        public nint ExitStatus;
+        public nint PebBaseAddress;
+        public nint AffinityMask;
+        public nint BasePriority;
+        public nint UniqueProcessId;
+        public nint InheritedFromUniqueProcessId;
     }
 }

@@ -56,14 +56,14 @@ public static class ShellShortcut
     {
         var events = new List<INPUT>(10);
 
+        // This waits for the user to let go first; past the cap the shortcut goes out regardless,
+        // with releases only for the modifiers still held.
+        WaitUntilNoKeysDown();
+
         foreach (var modifier in new ushort[] { NativeConstants.VK_MENU, NativeConstants.VK_CONTROL, NativeConstants.VK_SHIFT })
         {
             if (IsPhysicallyDown(modifier)) events.Add(Key(modifier, false));
         }
-
-        // The queued releases have not been sent yet, so this waits for the user to let go; past
-        // the cap the shortcut goes out regardless.
-        WaitUntilNoKeysDown();
 
         events.Add(Key(NativeConstants.VK_LWIN, true));
         events.Add(Key(key, true));

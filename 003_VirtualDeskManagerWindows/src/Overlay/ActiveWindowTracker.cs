@@ -273,6 +273,9 @@ public sealed class ActiveWindowTracker : IActiveWindowTracker, IDisposable
     {
         lock (_gate)
         {
+            // Once the hooks are gone only the null anchor goes out, so a settle refresh still
+            // running when Stop came cannot show the button again after it.
+            if (anchor is not null && !IsRunning) return;
             // A topmost anchor bypasses the equality check, so an unchanged topmost position is
             // still pushed to subscribers.
             bool invalidateTopmost = anchor is { IsTopMost: true };
@@ -303,7 +306,7 @@ public sealed class ActiveWindowTracker : IActiveWindowTracker, IDisposable
         if (_disposed) return;
         Stop();
         // The flag is set only after Stop, so settle timers that are already running can still see
-        // it as false for a moment.
+        // it as false for a moment; Publish drops what they measure, since the hooks are gone.
         _disposed = true;
     }
 }

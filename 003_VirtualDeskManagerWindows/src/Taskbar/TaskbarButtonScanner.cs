@@ -61,15 +61,16 @@ public sealed class TaskbarButtonScanner
         foreach (var button in Find(bar, TreeScope.Descendants, AutomationElement.ClassNameProperty, ButtonClass))
         {
             AutomationElement.AutomationElementInformation current;
-            // Current is fetched once; each property read after this uses the cached snapshot
-            // rather than a fresh cross-process call.
-            try { current = button.Current; }
+            string automationId;
+            System.Windows.Rect rect;
+            // Each property read through Current is a fresh cross-process call, so both reads sit
+            // inside the guard.
+            try { current = button.Current; automationId = current.AutomationId; rect = current.BoundingRectangle; }
             catch (ElementNotAvailableException) { continue; }      // the button went away mid-read
 
-            var appId = AppIdOf(current.AutomationId);
+            var appId = AppIdOf(automationId);
             if (appId is null) continue;
 
-            var rect = current.BoundingRectangle;
             // Hidden or off-screen buttons report empty or zero-size rectangles and would give
             // useless bounds.
             if (rect.IsEmpty || rect.Width <= 0 || rect.Height <= 0) continue;

@@ -69,22 +69,30 @@ public sealed class WindowDragTracker : IDisposable
             return;
         }
 
-        _loop.Invoke(() =>
+        try
         {
-            // OUTOFCONTEXT: the callback runs in this process, on the thread that
-            // called SetWinEventHook, which is the UI thread. SKIPOWNPROCESS
-            // keeps windows of this very process - the settings window, the zone
-            // overlay - out of the stream: the drag of one of our own windows is
-            // not a drag of a user window.
-            _hook = User32.SetWinEventHook(
-                NativeConstants.EVENT_SYSTEM_MOVESIZESTART,
-                NativeConstants.EVENT_SYSTEM_MOVESIZEEND,
-                hmodWinEventProc: 0,
-                _callback,
-                processId: 0,
-                threadId: 0,
-                NativeConstants.WINEVENT_OUTOFCONTEXT | NativeConstants.WINEVENT_SKIPOWNPROCESS);
-        });
+            _loop.Invoke(() =>
+            {
+                // OUTOFCONTEXT: the callback runs in this process, on the thread that
+                // called SetWinEventHook, which is the UI thread. SKIPOWNPROCESS
+                // keeps windows of this very process - the settings window, the zone
+                // overlay - out of the stream: the drag of one of our own windows is
+                // not a drag of a user window.
+                _hook = User32.SetWinEventHook(
+                    NativeConstants.EVENT_SYSTEM_MOVESIZESTART,
+                    NativeConstants.EVENT_SYSTEM_MOVESIZEEND,
+                    hmodWinEventProc: 0,
+                    _callback,
+                    processId: 0,
+                    threadId: 0,
+                    NativeConstants.WINEVENT_OUTOFCONTEXT | NativeConstants.WINEVENT_SKIPOWNPROCESS);
+            });
+        }
+        catch (Exception ex)
+        {
+            // The loop is gone, as in Stop; the tracker stays off and says so below.
+            _logger.Error("NativeApiError", ex, ("Where", nameof(Start)));
+        }
 
         // SetWinEventHook returns zero on failure, so IsRunning after the invoke is the only
         // success signal.

@@ -158,6 +158,13 @@ public sealed class ConfigurationBackupServiceTests : IDisposable
         other.Reload();
         Assert.Equal(2, other.Settings.TitleBarButtonOffset);
         Assert.Equal(cloud, other.Settings.Backup.CloudFolder);
+
+        // A change whose write fails still ends what its copy began: the files as they stand reach the cloud.
+        File.Delete(shared);
+        Directory.CreateDirectory(_configuration.Paths.Settings + ".tmp");
+        SaveOffset(3);
+        Assert.Equal("settings.json", Assert.Single(_configuration.Issues).File);
+        Assert.True(File.Exists(shared));
     }
 
     [Fact]

@@ -83,15 +83,20 @@ public sealed class WindowLayoutTests : IDisposable
     [Fact]
     public void Minimised_windows_and_windows_already_in_place_are_not_moved()
     {
-        var snapshot = Snapshot("a", 0, Placement("a.exe", "", "", 10), Placement("b.exe", "", "", 20), Placement("c.exe", "", "", 30, WindowVisualState.Maximized));
+        var snapshot = Snapshot("a", 0, Placement("a.exe", "", "", 10), Placement("b.exe", "", "", 20), Placement("c.exe", "", "", 30, WindowVisualState.Maximized),
+            Placement("a.exe", "", "other", 40));
         var windows = new[]
         {
             _windows.Add(1, "a.exe", new WindowBounds(10, 0, 800, 600)),
             _windows.Add(2, "b.exe", minimized: true),
             _windows.Add(3, "c.exe", new WindowBounds(30, 0, 800, 600)),
+            // Another window of a.exe, renamed since: it takes its own placement, not the one window 1 holds.
+            _windows.Add(4, "a.exe", new WindowBounds(70, 0, 800, 600), "renamed"),
         };
 
-        Assert.Equal(new nint[] { 3 }, WindowLayoutStore.Match(snapshot, windows).Select(m => m.Handle));
+        var moves = WindowLayoutStore.Match(snapshot, windows).ToDictionary(m => m.Handle, m => m.Placement.Bounds.X);
+
+        Assert.Equal(new Dictionary<nint, int> { [3] = 30, [4] = 40 }, moves);
     }
 
     [Fact]

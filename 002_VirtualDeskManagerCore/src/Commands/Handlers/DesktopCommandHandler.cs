@@ -143,7 +143,8 @@ public sealed class DesktopCommandHandler : ICommandHandler
         }
 
         // A pinned window ignores a move, so it has to come off first.
-        if (_desktops.IsWindowPinned(hwnd) is true)
+        var pinned = _desktops.IsWindowPinned(hwnd) is true;
+        if (pinned)
         {
             _logger.Info("DesktopOperation", ("Operation", "UnpinBeforeMove"), ("Window", hwnd));
             // The result is not checked; if the unpin fails, the move below reports its own
@@ -167,6 +168,11 @@ public sealed class DesktopCommandHandler : ICommandHandler
                     _logger.Warn("DesktopOperationFailed", followed.Error ?? "", ("Operation", "FollowMovedWindow"));
                 }
             }
+        }
+        else if (pinned)
+        {
+            // A move that failed puts the pin back, so the window is left as it was.
+            _desktops.SetWindowPinned(hwnd, true);
         }
 
         // Success is returned as a plain Ok, dropping any detail the provider attached; a failure

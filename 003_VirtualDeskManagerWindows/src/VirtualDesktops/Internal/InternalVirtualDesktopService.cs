@@ -124,8 +124,13 @@ namespace VirtualDeskManager.Windows.VirtualDesktops.Internal
 
                 var service = new InternalVirtualDesktopService(manager, views, pinned, documented, desktopIid, log);
                 // A service that fails the cross-check is dropped here rather than returned
-                // half-working, so callers only ever see null or a verified instance.
-                return service.LooksTrustworthy(log) ? service : null;
+                // half-working, so callers only ever see null or a verified instance; a dropped one
+                // gives its COM objects and the shell back at once.
+                if (service.LooksTrustworthy(log))
+                    return service;
+                service.Dispose();
+                Release(shell);
+                return null;
             }
             catch (Exception ex)
             {
@@ -242,6 +247,8 @@ namespace VirtualDeskManager.Windows.VirtualDesktops.Internal
                         // record keeps only the id and name.
                         Release(instance);
                     }
+                    // The array holds a reference of its own, given back like its elements'.
+                    Release(array);
                     return result;
                 }
                 catch (Exception ex)
@@ -700,9 +707,14 @@ namespace VirtualDeskManager.Windows.VirtualDesktops.Internal
                 if (array.GetAt(i, ref iid, out var instance) != 0)
                     continue;
                 if (instance is IVirtualDesktop desktop && desktop.GetId(out var id) == 0 && id == desktopId)
+                {
+                    // The array itself is released on either way out; the match keeps its own reference.
+                    Release(array);
                     return instance;
+                }
                 Release(instance);
             }
+            Release(array);
             return null;
         }
 
