@@ -65,15 +65,15 @@ public readonly record struct DisplayFingerprint : IEquatable<DisplayFingerprint
 
         // Sorting by position makes the fingerprint independent of enumeration order: monitors
         // reported as (1920,0),(0,0) and (0,0),(1920,0) give the same string.
-        var nine = monitors.OrderBy(monitor => monitor.Bounds.X).ThenBy(monitor => monitor.Bounds.Y).ToList();
+        var sorted = monitors.OrderBy(monitor => monitor.Bounds.X).ThenBy(monitor => monitor.Bounds.Y).ToList();
         // No monitors yields Unknown, whose empty Value makes IsKnown false.
-        if (nine.Count == 0)
+        if (sorted.Count == 0)
         {
             return Unknown;
         }
 
         var text = new StringBuilder();
-        foreach (var monitor in nine)
+        foreach (var monitor in sorted)
         {
             // The separator goes only between monitors, never first or last.
             if (text.Length > 0)

@@ -62,7 +62,7 @@ public static class WindowLayoutStore {
 
         // Placements are walked in snapshot order within a pass, so with two same-process windows
         // the earlier placement gets the first eligible window in the list.
-        foreach (var matches_ in passes) {
+        foreach (var pass in passes) {
             foreach (var placement in snapshot.Placements) {
                 if (usedPlacements.Contains(placement)) {
                     continue;
@@ -73,7 +73,7 @@ public static class WindowLayoutStore {
                 var window = windows.FirstOrDefault(candidate =>
                     !usedWindows.Contains(candidate.Handle)
                     && IsWorthMoving(candidate, placement)
-                    && matches_(candidate, placement));
+                    && pass(candidate, placement));
                 if (window is null) {
                     continue;
                 }
