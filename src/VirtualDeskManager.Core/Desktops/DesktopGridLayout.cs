@@ -153,8 +153,8 @@ public static class DesktopGridLayout
         }
 
         var cellWidth = (area.Width - ((double)options.CellGap * (columns - 1))) / columns;
-        var rows2 = (int)Math.Ceiling((double)ratios.Count / columns);
-        var cellHeight = (area.Height - options.CellGap * (rows2 - 1)) / rows2;
+        var rowCount = (int)Math.Ceiling((double)ratios.Count / columns);
+        var cellHeight = (area.Height - options.CellGap * (rowCount - 1)) / rowCount;
 
         var fits = new int[ratios.Count];
         for (var index = 0; index < ratios.Count; index++)
@@ -163,7 +163,7 @@ public static class DesktopGridLayout
             fits[index] = Fit(new LayoutRect(0, 0, (int)Math.Round(cellWidth), cellHeight - options.CaptionHeight), ratios[index]).Height;
         }
 
-        var bandHeights = new int[rows2];
+        var bandHeights = new int[rowCount];
         for (var index = 0; index < ratios.Count; index++)
         {
             var row = index / columns;
@@ -172,7 +172,7 @@ public static class DesktopGridLayout
             bandHeights[row] = Math.Max(bandHeights[row], fits[index] + options.CaptionHeight);
         }
 
-        var total = bandHeights.Sum() + options.CellGap * (rows2 - 1);
+        var total = bandHeights.Sum() + options.CellGap * (rowCount - 1);
         // A window taller than the cells share leaves the surplus above and below rather than
         // stretching every cell to fill it and changing their proportions.
         var y0 = area.Top + Math.Max(0, (area.Height - total) / 2);
@@ -184,9 +184,9 @@ public static class DesktopGridLayout
             var row = index / columns;
             var x = area.Left + (int)Math.Round(column * (cellWidth + options.CellGap));
             var y = y0;
-            for (var value = 0; value < row; value++)
+            for (var above = 0; above < row; above++)
             {
-                y += bandHeights[value] + options.CellGap;
+                y += bandHeights[above] + options.CellGap;
             }
 
             var cell = new LayoutRect(x, y, (int)Math.Round(cellWidth), bandHeights[row]);

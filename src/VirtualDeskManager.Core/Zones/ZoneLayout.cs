@@ -33,12 +33,12 @@ public static class ZoneLayout
                 // among what is left.
                 var columns = (int)Math.Ceiling(Math.Sqrt(count));
                 var rows = (int)Math.Ceiling(count / (double)columns);
-                var left = count;
+                var remaining = count;
                 foreach (var (y, height) in Split(workingArea.Y, workingArea.Height, rows, gap))
                 {
-                    foreach (var (x, width) in Split(workingArea.X, workingArea.Width, Math.Min(columns, left), gap))
+                    foreach (var (x, width) in Split(workingArea.X, workingArea.Width, Math.Min(columns, remaining), gap))
                         zones.Add(new WindowBounds(x, y, width, height));
-                    left -= columns;
+                    remaining -= columns;
                 }
                 break;
 
