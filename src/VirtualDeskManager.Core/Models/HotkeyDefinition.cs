@@ -88,8 +88,8 @@ public sealed class HotkeyDefinition
     {
         // The resolver wins when it returns text; null or whitespace falls back to the built-in
         // naming.
-        var nowName = KeyNameResolver?.Invoke(key);
-        if (!string.IsNullOrWhiteSpace(nowName)) return nowName;
+        var resolved = KeyNameResolver?.Invoke(key);
+        if (!string.IsNullOrWhiteSpace(resolved)) return resolved;
 
         // Enum ToString gives the member name, or the plain number when the value has no named
         // member.

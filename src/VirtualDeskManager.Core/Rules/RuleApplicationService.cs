@@ -330,7 +330,7 @@ public sealed class RuleApplicationService : IDisposable
             return null;
         }
 
-        WindowInfo? fallback = null;
+        WindowInfo? best = null;
 
         foreach (var window in _windows.GetTopLevelWindows())
         {
@@ -345,13 +345,13 @@ public sealed class RuleApplicationService : IDisposable
             }
 
             // A window that is not minimised is preferred over one that is.
-            if (fallback is null || (fallback.IsMinimized && !window.IsMinimized))
+            if (best is null || (best.IsMinimized && !window.IsMinimized))
             {
-                fallback = window;
+                best = window;
             }
         }
 
-        return fallback;
+        return best;
     }
 
     private void ApplyActions(WindowInfo window, RuleEvaluationResult evaluation)
