@@ -515,13 +515,13 @@ public sealed class Win32WindowManager : IWindowManager
         // reports and the placement rectangle SetWindowPos works with. A window
         // whose visible bounds cannot be read is moved as requested.
         var visible = Dwmapi.TryGetVisibleBounds(hwnd);
-        if (visible is { } cloaked)
+        if (visible is { } visibleBounds)
         {
             if (User32.GetWindowRect(hwnd, out var placed))
             {
                 wanted = WindowFrame.Adjust(wanted, new WindowBounds(
                     placed.Left, placed.Top, placed.Right - placed.Left, placed.Bottom - placed.Top),
-                    cloaked);
+                    visibleBounds);
             }
         }
 
