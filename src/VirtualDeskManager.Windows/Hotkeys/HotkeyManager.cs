@@ -152,7 +152,7 @@ public sealed class HotkeyManager : IHotkeyManager
         }
 
         // Clear any caller-supplied no-repeat bit so AllowRepeat alone decides whether it is set.
-        var modifiers = (uint)combinationModifiers & ~(uint)User32.MOD_NOREPEAT;
+        var modifiers = (uint)combinationModifiers & ~User32.MOD_NOREPEAT;
         if (!hotkey.AllowRepeat)
         {
             modifiers |= User32.MOD_NOREPEAT;
@@ -186,7 +186,7 @@ public sealed class HotkeyManager : IHotkeyManager
         {
             // 1409 is reported as a combination already taken; every other code is shown as a raw
             // number.
-            error = lastError == 1409
+            error = lastError == NativeConstants.ERROR_HOTKEY_ALREADY_REGISTERED
                 ? "The combination is already used by another application."
                 : $"Windows rejected the combination (error {lastError}).";
 

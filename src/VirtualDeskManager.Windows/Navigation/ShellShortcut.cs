@@ -88,7 +88,7 @@ public static class ShellShortcut
         // SendInput returns how many events it inserted; anything short of the whole buffer counts
         // as failure.
         var sent = User32.SendInput((uint)buffer.Length, buffer, Marshal.SizeOf<INPUT>());
-        if ((long)sent == buffer.Length) return OperationResult.Ok();
+        if (sent == buffer.Length) return OperationResult.Ok();
 
         // Read at once, before another call can replace the thread's last error.
         var error = Marshal.GetLastWin32Error();

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using COMTypes = System.Runtime.InteropServices.ComTypes;
 
 namespace VirtualDeskManager.Windows.VirtualDesktops.Internal;
 
