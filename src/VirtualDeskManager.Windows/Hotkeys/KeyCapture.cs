@@ -102,7 +102,7 @@ public sealed class KeyCaptureHook : IDisposable
     {
         // A negative code must be passed on untouched; when not capturing, keys pass through so
         // the installed hook stays idle.
-        if (code != 0 || !_capturing)
+        if (code != User32.HC_ACTION || !_capturing)
         {
             return User32.CallNextHookEx(_hook, code, wParam, lParam);
         }

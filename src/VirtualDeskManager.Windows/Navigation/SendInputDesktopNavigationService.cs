@@ -74,7 +74,7 @@ public sealed class SendInputDesktopNavigationService : IDesktopNavigationServic
                 ("Sent", sent), ("Expected", array.Length), ("Error", error));
 
             // Input issued by a non-elevated client to an elevated foreground window is denied.
-            return error == 5 // ERROR_ACCESS_DENIED
+            return error == NativeConstants.ERROR_ACCESS_DENIED
                 ? OperationResult.Denied("Input was blocked, usually by a window running elevated.")
                 : OperationResult.Fail($"SendInput failed (Win32 error {error}).");
         }

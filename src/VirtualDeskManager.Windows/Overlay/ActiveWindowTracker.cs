@@ -190,7 +190,7 @@ public sealed class ActiveWindowTracker : IActiveWindowTracker, IDisposable
         }
 
         // Only events about the foreground window itself count.
-        if (idObject != User32.OBJID_WINDOW || idChild != 0) return;
+        if (idObject != User32.OBJID_WINDOW || idChild != User32.CHILDID_SELF) return;
         // A zero handle is let through and leads to a re-measure of whatever window is in the
         // foreground now.
         if (hwnd != 0 && hwnd != User32.GetForegroundWindow()) return;

@@ -132,7 +132,7 @@ public sealed class AppIdResolver
     {
         // Limited-information access is enough for GetApplicationUserModelId. A process that is
         // gone or denied yields a zero handle and no identity.
-        var handle = Kernel32.OpenProcess(0x1000u /* PROCESS_QUERY_LIMITED_INFORMATION */, false, processId);
+        var handle = Kernel32.OpenProcess(NativeConstants.PROCESS_QUERY_LIMITED_INFORMATION, false, processId);
         if (handle == IntPtr.Zero) return null;
         try
         {

@@ -148,7 +148,7 @@ public sealed class WindowDragTracker : IDisposable
     {
         // Only the window itself: child objects, menus and cursors raise the same
         // events and would otherwise start a drag on every menu opened.
-        if (hwnd == 0 || idObject != NativeConstants.OBJID_WINDOW || idChild != 0)
+        if (hwnd == 0 || idObject != NativeConstants.OBJID_WINDOW || idChild != NativeConstants.CHILDID_SELF)
         {
             return;
         }

@@ -359,7 +359,7 @@ namespace VirtualDeskManager.Windows.VirtualDesktops.Internal
                         // 0x80070005 is the access-denied HRESULT, reported separately so that
                         // callers can tell a refused move, such as one on an elevated window, from
                         // other failures.
-                        return hr == unchecked((int)0x80070005)
+                        return hr == NativeConstants.E_ACCESSDENIED
                             ? OperationResult.Denied()
                             : OperationResult.Fail($"The window could not be moved (HRESULT 0x{hr:X8}).");
                     }
@@ -390,7 +390,7 @@ namespace VirtualDeskManager.Windows.VirtualDesktops.Internal
             var before = DesktopNameRegistry.ReadDesktopIds();
             // The shortcut only queues the request; its success says nothing about whether a
             // desktop was made, hence the polling that follows.
-            var sent = ShellShortcut.Send(68); // Ctrl+Win+D
+            var sent = ShellShortcut.Send(NativeConstants.VK_D); // Ctrl+Win+D
             if (!sent.IsSuccess)
             {
                 _logger.Warn("DesktopOperationFailed", ("Operation", "CreateDesktop"), ("Reason", sent.Error ?? "the shortcut could not be sent"));
@@ -452,7 +452,7 @@ namespace VirtualDeskManager.Windows.VirtualDesktops.Internal
                 return OperationResult.Fail("Windows did not show that desktop, so it was not removed.");
             }
 
-            var sent = ShellShortcut.Send(115); // Ctrl+Win+F4
+            var sent = ShellShortcut.Send(NativeConstants.VK_F4); // Ctrl+Win+F4
             if (!sent.IsSuccess)
             {
                 // The view is put back even though nothing was removed, so a failed send does not
