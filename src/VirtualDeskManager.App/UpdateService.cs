@@ -327,15 +327,15 @@ public sealed class UpdateService : IDisposable
     /// <summary>Huella de lo que tenemos instalado en esa ruta, null si no existe o vacía si es de otro tamaño.</summary>
     private static string? LocalHash(string app, string ruta, UpdateManifest nueva)
     {
-        var ruta2 = Path.Combine(app, ruta.Replace('/', Path.DirectorySeparatorChar));
-        if (!File.Exists(ruta2)) return null;
+        var rutaLocal = Path.Combine(app, ruta.Replace('/', Path.DirectorySeparatorChar));
+        if (!File.Exists(rutaLocal)) return null;
 
         // Sólo se calcula la huella si el tamaño casa: así el patcher no se lee todos los ficheros.
         var esperado = nueva.Files.First(f => f.Path == ruta).Size;
         // Comparing sizes first avoids hashing files that cannot match.
-        if (new FileInfo(ruta2).Length != esperado) return "";
+        if (new FileInfo(rutaLocal).Length != esperado) return "";
 
-        using var stream = File.OpenRead(ruta2);
+        using var stream = File.OpenRead(rutaLocal);
         return Convert.ToHexString(SHA256.HashData(stream));
     }
 
