@@ -7,10 +7,6 @@ using System.Windows.Threading;
 using VirtualDeskManager.Core.Diagnostics;
 using VirtualDeskManager.Core.Localization;
 
-// Tipo:
-using ComponentException = System.ComponentModel.Win32Exception;
-
-// Clase:
 using Clipboard = System.Windows.Clipboard;
 
 namespace VirtualDeskManager.App.ViewModels;
@@ -192,7 +188,7 @@ public sealed class DiaryViewModel : ObservableObject
                 UseShellExecute = true
             });
         }
-        catch (Exception e) when (e is ComponentException or InvalidOperationException)
+        catch (Exception e) when (e is Win32Exception or InvalidOperationException)
         {
             Feedback = e.Message;
         }
