@@ -11,7 +11,6 @@ using VirtualDeskManager.Core.Localization;
 using VirtualDeskManager.Core.Models;
 using VirtualDeskManager.Windows.Native;
 
-// Clases:
 using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
 using Brushes = System.Windows.Media.Brushes;
@@ -29,7 +28,6 @@ using Uri = System.Uri;
 using Vector = System.Windows.Vector;
 using Window = System.Windows.Window;
 
-// Tipos:
 using CheckBox = System.Windows.Controls.CheckBox;
 using DragDropEffects = System.Windows.DragDropEffects;
 using DragEventArgs = System.Windows.DragEventArgs;
@@ -44,9 +42,6 @@ using RoutedEventArgs = System.Windows.RoutedEventArgs;
 using SelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 using Visibility = System.Windows.Visibility;
 using SystemParameters = System.Windows.SystemParameters;
-
-// Alias para un tipo:
-using Messages = System.Windows.MessageBox;
 
 namespace VirtualDeskManager.App.Views.Enlace;
 
@@ -101,7 +96,7 @@ public partial class VentanaVdesk : Window
         // Removing a desktop asks first; the default button is No, and only an explicit Yes
         // returns true.
         viewModel.Escritorios.Confirmar = pregunta =>
-            Messages.Show(this, pregunta, "Virtual Desk Manager", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes;
+            MessageBox.Show(this, pregunta, "Virtual Desk Manager", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes;
 
         PonerTema(oscuro ?? viewModel.Oscuro);
         // The handle does not exist yet, so the dark title bar can only be set once the native

@@ -1,5 +1,4 @@
 using System.Windows;
-using WCWindow = System.Windows.Window;
 
 namespace VirtualDeskManager.App.Views.Settings;
 
@@ -24,7 +23,7 @@ public static class FluentTheme
 		}
 	}
 
-	public static void Apply(WCWindow window)
+	public static void Apply(Window window)
 	{
 		// Read once per call, so a later change to the system mode is not picked up until Apply
 		// runs again.
