@@ -53,7 +53,7 @@ public static class Escaparate
         // Forces layout now so ActualWidth and ActualHeight are valid before the bitmap is sized.
         ventana.UpdateLayout();
 
-        var marco = (FrameworkElement)((System.Windows.Controls.ContentControl)ventana).Content;
+        var marco = (FrameworkElement)ventana.Content;
         // Renders at physical pixels, for example 800 wide at a scale of 1.5 gives a 1200 pixel
         // bitmap at 144 DPI.
         var dpi = VisualTreeHelper.GetDpi(ventana).DpiScaleX;
@@ -66,7 +66,7 @@ public static class Escaparate
         // Se pinta el marco con el color de la ventana antes de dibujar encima.
         var fondo = new DrawingVisual();
         using (var dc = fondo.RenderOpen())
-            dc.DrawRectangle(((System.Windows.Controls.Control)ventana).Background, null,
+            dc.DrawRectangle(ventana.Background, null,
                              new Rect(0, 0, marco.ActualWidth, marco.ActualHeight));
         rtb.Render(fondo);
         // The frame is drawn after the background so it lands on top.
@@ -97,15 +97,15 @@ public static class Escaparate
         /// </summary>
         public IReadOnlyList<EscritorioDatos> Desktops() =>
         [
-            new(Guid.NewGuid(), 1, "Trabajo", true, [Tu(1, "Teams", 0.18, 0.45, 0.42, 0.40),
-                                                     Tu(2, "Outlook", 0.48, 0.20, 0.48, 0.55),
-                                                     Tu(3, "EXCEL", 0.04, 0.08, 0.55, 0.60)]),
-            new(Guid.NewGuid(), 2, "Correo", false, [Tu(4, "msedge", 0.50, 0.30, 0.45, 0.55),
-                                                     Tu(5, "olk", 0.05, 0.10, 0.65, 0.70)]),
-            new(Guid.NewGuid(), 3, "Desarrollo", false, [Tu(6, "msedge", 0.42, 0.55, 0.50, 0.40),
-                                                         Tu(7, "WindowsTerminal", 0.55, 0.15, 0.40, 0.45),
-                                                         Tu(8, "Code", 0.03, 0.05, 0.62, 0.75)]),
-            new(Guid.NewGuid(), 4, "", false, [Tu(9, "Spotify", 0.12, 0.12, 0.75, 0.70)]),
+            new(Guid.NewGuid(), 1, "Trabajo", true, [Ventana(1, "Teams", 0.18, 0.45, 0.42, 0.40),
+                                                     Ventana(2, "Outlook", 0.48, 0.20, 0.48, 0.55),
+                                                     Ventana(3, "EXCEL", 0.04, 0.08, 0.55, 0.60)]),
+            new(Guid.NewGuid(), 2, "Correo", false, [Ventana(4, "msedge", 0.50, 0.30, 0.45, 0.55),
+                                                     Ventana(5, "olk", 0.05, 0.10, 0.65, 0.70)]),
+            new(Guid.NewGuid(), 3, "Desarrollo", false, [Ventana(6, "msedge", 0.42, 0.55, 0.50, 0.40),
+                                                         Ventana(7, "WindowsTerminal", 0.55, 0.15, 0.40, 0.45),
+                                                         Ventana(8, "Code", 0.03, 0.05, 0.62, 0.75)]),
+            new(Guid.NewGuid(), 4, "", false, [Ventana(9, "Spotify", 0.12, 0.12, 0.75, 0.70)]),
         ];
 
         /// <summary>
@@ -122,7 +122,7 @@ public static class Escaparate
         /// The sample number doubles as the window handle, and the program name fills both name
         /// fields.
         /// </summary>
-        internal static VentanaEnEscritorio Tu(int n, string programa, double x, double y, double w, double h) =>
+        internal static VentanaEnEscritorio Ventana(int n, string programa, double x, double y, double w, double h) =>
             new((nint)n, programa, programa, x, y, w, h, false);
     }
 }
