@@ -123,12 +123,12 @@ public partial class TitleBarButtonWindow : Window
 
     private void UpdateBrushes(bool hovering)
     {
-        var stored = _anchor?.IsTopMost == true;
+        var isTopMost = _anchor?.IsTopMost == true;
         var style = _style();
         var colour = style.ParsedColour;
         // A window pinned on top always gets 100% opacity. Otherwise hovering picks the hover
         // opacity and resting picks the normal one.
-        var opacity = stored ? 100 : hovering ? style.HoverOpacityPercent : style.OpacityPercent;
+        var opacity = isTopMost ? 100 : hovering ? style.HoverOpacityPercent : style.OpacityPercent;
 
         // Full opacity while the window is pinned on top, so the button reads as switched on;
         // otherwise the user's resting or hover opacity.
