@@ -13,7 +13,7 @@ public sealed record EscritorioDatos(Guid Id, int Numero, string Nombre, bool Ac
                                     IReadOnlyList<VentanaEnEscritorio> Ventanas);
 
 /// <summary>
-/// La gestión activa de los escritorios virtuales (#8).
+/// La gestión activa de los escritorios virtuales.
 ///
 /// Vive en su propia sección y se actualiza sola mientras se mira: si fuera solo a demanda, de toda
 /// esta herramienta lo único que pasa cada segundo —cambiar de escritorio con Win+Tab— sería lo
@@ -230,7 +230,7 @@ public sealed class VentanaMiniatura
     public string Detalle => Ventana.Programa + " — " + Ventana.Titulo;
 }
 
-/// <summary>Esqueleto de la ventana Virtual Desktop: navegación + páginas hermanas (#34).</summary>
+/// <summary>Esqueleto de la ventana Virtual Desktop: navegación + páginas hermanas.</summary>
 public sealed class VentanaVdeskViewModel : ObservableObject
 {
     private readonly IDatosVentana _datos;
@@ -242,10 +242,10 @@ public sealed class VentanaVdeskViewModel : ObservableObject
         Escritorios = new EscritoriosVista(datos);
     }
 
-    /// <summary>La gestión activa de los escritorios (#8), con su propia sección.</summary>
+    /// <summary>La gestión activa de los escritorios, con su propia sección.</summary>
     public EscritoriosVista Escritorios { get; }
 
-    /// <summary>La configuración de este perfil (#34: Ajustes pasa a página hermana, no diálogo).</summary>
+    /// <summary>La configuración de este perfil (Ajustes pasa a página hermana, no diálogo).</summary>
     public object? Ajustes => _datos.Settings;
 
     public bool Oscuro
